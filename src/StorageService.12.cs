@@ -1,0 +1,135 @@
+using System.Runtime.CompilerServices;
+using Database;
+
+namespace GARDAFEN;
+
+public sealed partial class StorageService : IDisposable
+{
+    /// <summary>Функция размещения файлов-фрагментов: файлы-фрагменты из cache разносятся на узлы с репутационным индексом выше медианы.</summary>
+    private async Task PlaceFragmentsAsync()
+    {
+        if (!IsAuthenticated)
+            return;
+        // Only one placement runs at a time. A timer tick that arrives during a run is skipped,
+        // and the flag is cleared in finally even after an early return or an error.
+        if (Interlocked.Exchange(ref _placementRunning, 1) == 1)
+        {
+            _log("Размещение файлов-фрагментов ещё выполняется — запуск по таймеру пропущен");
+            return;
+        }
+        try
+        {
+            _log("▶ Функция размещения файлов-фрагментов");
+            var ct = ShutdownToken;
+            var (sourceFiles, localFragments) = await Task.Run(() => (SourceFiles(), ScanOwnCache()), ct);
+
+            var saved = await Db.GetSavedDataAsync();
+            if (saved == null)
+                return;
+            var knownSources = new HashSet<string>(saved.Select(fr => fr.SourcePath), StringComparer.OrdinalIgnoreCase);
+            var preparedSources = new HashSet<string>(
+                localFragments.Select(fr => fr.ManifestPath), StringComparer.OrdinalIgnoreCase);
+
+            // Files with no saved record and no fragments in the cache are new and are fragmented
+            // here.
+            foreach (var f in sourceFiles.Where(f => !knownSources.Contains(f.FullName) && !preparedSources.Contains(f.FullName)))
+                await PrepareFileAsync(f, ct);
+
+            var oldVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            // Known files without cache fragments are checked for changes. Each manifest is
+            // collected for old-version removal.
+            foreach (var f in sourceFiles.Where(f => knownSources.Contains(f.FullName) && !preparedSources.Contains(f.FullName)))
+            {
+                var own = localFragments.Where(fr =>
+                    string.Equals(fr.ManifestPath, f.FullName, StringComparison.OrdinalIgnoreCase)).ToList();
+                var (healthy, unchanged, manifest) = await Task.Run(() => CheckSourceVersion(f, own), ct);
+                if (!healthy)
+                    continue;
+                if (!unchanged)
+                {
+                    _log($"Исходный файл {f.Name} изменён — подготавливается новая версия");
+                    manifest = await PrepareFileAsync(f, ct);
+                    if (manifest == null)
+                        continue;
+                }
+                oldVersions[f.Name] = manifest;
+            }
+            // Rescanned because preparing files added fragments to the cache.
+            localFragments = await Task.Run(ScanOwnCache, ct);
+
+            // Removing old versions changes both the saved records and the cache, so both are read
+            // again before quota and planning use them.
+            if (await RemoveOldVersionsAsync(oldVersions, saved, localFragments))
+            {
+                saved = await Db.GetSavedDataAsync();
+                if (saved == null)
+                    return;
+                localFragments = await Task.Run(ScanOwnCache, ct);
+            }
+
+            var topo = await Db.GetTopoNodesAsync();
+            if (topo == null)
+                return;
+            var withRs = topo.Where(t => t.Rs1 > 0).ToList();
+            if (withRs.Count == 0)
+            {
+                _log("Размещение: нет узлов с репутационным индексом R1 > 0 — выполните расчёт репутационного индекса");
+                return;
+            }
+            double median = Median(withRs.Select(t => t.Rs1));
+            // Nodes strictly above the median are used first. If none qualify, for instance when
+            // every R1 is equal, nodes at the median are accepted instead.
+            var others = withRs.Where(t => t.Rs1 > median).ToList();
+            if (others.Count == 0)
+                others = withRs.Where(t => t.Rs1 >= median).ToList();
+
+            if (localFragments.Count == 0)
+            {
+                _log($"Размещение: медиана R1 = {median:0.#}, узлов выше медианы: {others.Count}; файлов-фрагментов в cache нет");
+                return;
+            }
+
+            var set = await Db.GetSettingsAsync();
+            // Boxed so the parallel senders draw down one shared counter. Missing settings count
+            // as zero space, so the value can start negative, which is why the log clamps it at 0.
+            var quotaLeft = new StrongBox<long>(RemoteQuotaBytes(set.Item2?.HddSpace ?? 0) - saved.Sum(fr => fr.Cs));
+            var active = localFragments.Where(UnexpiredForPlacement).ToList();
+            var rsInfo = await Task.Run(() => QueryAllRsInfo(active), ct);
+
+            var cachePaths = new HashSet<string>(localFragments.Select(fr => fr.File.FullName), StringComparer.OrdinalIgnoreCase);
+            // Drops cached RS info for fragments no longer in the cache.
+            foreach (var key in _rsInfoCache.Keys.Where(k => !cachePaths.Contains(k)))
+                _rsInfoCache.TryRemove(key, out _);
+
+            var (assign, degraded, rsPlacement, rsTarget) =
+                PlanPlacement(withRs, median, others, active, rsInfo, saved);
+            if (rsPlacement.Count > 0)
+                _log($"ПРЕДУПРЕЖДЕНИЕ: невозможно разместить файлов-фрагментов: {rsPlacement.Count} " +
+                     $"(нет узлов с R1 > 0 и " +
+                     $"свободным местом) — сохранены в cache для повторной попытки через 60 с: " +
+                     string.Join(", ", rsPlacement.Take(5).Select(r => r.File.Name)) + (rsPlacement.Count > 5 ? ", …" : ""));
+            if (assign.Count == 0)
+            {
+                _log($"Размещение: медиана R1 = {median:0.#}, узлов выше медианы: {others.Count}; передавать нечего");
+                return;
+            }
+
+            _log($"Размещение: медиана R1 = {median:0.#}, узлов для передачи: {assign.Count}, RS-фрагментов к распределению: {rsTarget}, свободная квота: {Math.Max(quotaLeft.Value, 0) / 1048576.0:0.#} МБ");
+            // At most four sends run at once, and each returns the number of fragments it sent.
+            int[] results = await RunParallelAsync(assign.Values, 4, e => SendChunkAsync(e.Item1, e.Item2, degraded, quotaLeft));
+            _log($"Размещение завершено: передано файлов-фрагментов {results.Sum()}");
+        }
+        catch (OperationCanceledException)
+        {
+            _log("Размещение прервано: завершение работы");
+        }
+        catch (Exception ex)
+        {
+            _log($"ОШИБКА (размещение файлов-фрагментов): {ex.GetType().Name}: {ex.Message}");
+        }
+        finally
+        {
+            Volatile.Write(ref _placementRunning, 0);
+        }
+    }
+}
