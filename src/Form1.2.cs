@@ -1,9 +1,6 @@
-using Database;
-using NodeService;
-using SProtocol;
+using static GARDAFEN.Database;
 using System.Data;
 using System.Diagnostics;
-using Update;
 
 namespace GARDAFEN;
 

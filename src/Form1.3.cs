@@ -9,8 +9,6 @@ using System.Text;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Database;
-using MiningEmulator;
 
 namespace GARDAFEN;
 
@@ -248,7 +246,7 @@ public partial class Form1 : Form {
 
     private void AddLogLine(LogKind kind, string line) {
         _logLines.Add((kind, line));
-        if (kind is LogKind.Network or LogKind.Mining) AddHomeEvent(line); // главная страница: события
+        if (kind is LogKind.Network) AddHomeEvent(line); // главная страница: события
         if (_logLines.Count > MaxLogLines) {
             // The list is cut back to 100 below the limit so trimming runs once per 100 lines. For
             // example, with MaxLogLines at 5000, 5001 lines become 4900. The text box still holds
@@ -304,10 +302,5 @@ public partial class Form1 : Form {
         } catch (InvalidOperationException) {
             // окно уже закрывается
         }
-    }
-
-    protected override void Dispose(bool disposing) {
-        if (disposing && components != null) components.Dispose();
-        base.Dispose(disposing);
     }
 }

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Protocol;
 
 namespace GARDAFEN;
 
@@ -7,7 +6,6 @@ public partial class Form1
 {
 
 #pragma warning disable IDE0044
-    private IContainer? components = null;
 
     private TabControl tabMain = null!;
     private TabPage tabHome = null!;

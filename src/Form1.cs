@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Threading.Channels;
 using Microsoft.Win32;
-using Protocol;
 
 namespace GARDAFEN;
 
@@ -25,7 +24,7 @@ public partial class Form1 : Form
     NotifyIcon? _tray;
     readonly Channel<string> _logQueue = Channel.CreateUnbounded<string>(
         new UnboundedChannelOptions { SingleReader = true });
-    readonly List<(LogKind kind, string line)> _logLines = [];
+    readonly List<(LogKind Kind, string Line)> _logLines = [];
     readonly Task _logWriter;
     bool _logFileFailed;
     bool _nudSilent;

@@ -4,8 +4,7 @@ using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text.Json;
-using GARDAFEN.Database;
-using GARDAFEN.Protocol;
+using static GARDAFEN.Database;
 
 namespace GARDAFEN;
 

@@ -8,14 +8,6 @@ namespace GARDAFEN
 {
     public sealed partial class StorageService : IDisposable
     {
-        private sealed partial class gx
-        {
-            internal (bool, bool, string) MatchOwnVersion()
-            {
-                return bei.beg.bdv.MatchSourceVersion(bei.src, own);
-            }
-        }
-
         private sealed class PlacementState
         {
             public double median;
@@ -50,7 +42,7 @@ namespace GARDAFEN
             /// </summary>
             internal bool IsMidTier(Database.TopoNode n)
             {
-                if (n.R1 >= this.median / 2.0)
+                if (n.Rs1 >= this.median / 2.0)
                 {
                     return !this.aboveKeys.Contains(n.Key!);
                 }
@@ -94,11 +86,11 @@ namespace GARDAFEN
                 // The space is deducted before the tallies PickNode ranks by are updated, so later
                 // picks in the same run see this assignment.
                 this.spaceLeft[node.Key!] -= f.Size;
-                StorageService.ps(this.runLoad, node.Key!);
-                StorageService.ps(this.LoadsFor(f.SourceName), node.Key!);
+                StorageService.IncrementLoad(this.runLoad, node.Key!);
+                StorageService.IncrementLoad(this.LoadsFor(f.SourceName), node.Key!);
                 if (group != null)
                 {
-                    StorageService.ps(group, node.Key!);
+                    StorageService.IncrementLoad(group, node.Key!);
                 }
 
                 if (!this.plans.TryGetValue(node.Key!, out var value))
@@ -125,7 +117,6 @@ namespace GARDAFEN
                     .OrderBy(ranker.GroupLoad)
                     .ThenBy(ranker.SourceLoad)
                     .ThenBy(this.RunLoadOf)
-                    .ThenBy<Database.TopoNode, int>(StorageService.gg.avj.bar)
                     .FirstOrDefault();
             }
 

@@ -1,12 +1,11 @@
 using System.Runtime.CompilerServices;
-using Database;
 
 namespace GARDAFEN;
 
 public sealed partial class StorageService : IDisposable
 {
     /// <summary>Функция размещения файлов-фрагментов: файлы-фрагменты из cache разносятся на узлы с репутационным индексом выше медианы.</summary>
-    private async Task PlaceFragmentsAsync()
+    public async Task PlacementAsync()
     {
         if (!IsAuthenticated)
             return;
@@ -21,28 +20,28 @@ public sealed partial class StorageService : IDisposable
         {
             _log("▶ Функция размещения файлов-фрагментов");
             var ct = ShutdownToken;
-            var (sourceFiles, localFragments) = await Task.Run(() => (SourceFiles(), ScanOwnCache()), ct);
+            var (sourceFiles, localFragments) = await Task.Run(ScanLocalFiles, ct);
 
             var saved = await Db.GetSavedDataAsync();
             if (saved == null)
                 return;
-            var knownSources = new HashSet<string>(saved.Select(fr => fr.SourcePath), StringComparer.OrdinalIgnoreCase);
+            var knownSources = new HashSet<string>(saved.Select(fr => fr.IshodFileName), StringComparer.OrdinalIgnoreCase);
             var preparedSources = new HashSet<string>(
-                localFragments.Select(fr => fr.ManifestPath), StringComparer.OrdinalIgnoreCase);
+                localFragments.Select(fr => fr.SourceName), StringComparer.OrdinalIgnoreCase);
 
             // Files with no saved record and no fragments in the cache are new and are fragmented
             // here.
-            foreach (var f in sourceFiles.Where(f => !knownSources.Contains(f.FullName) && !preparedSources.Contains(f.FullName)))
+            foreach (var f in sourceFiles.Where(f => !knownSources.Contains(f.Name) && !preparedSources.Contains(f.Name)))
                 await PrepareFileAsync(f, ct);
 
             var oldVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Known files without cache fragments are checked for changes. Each manifest is
             // collected for old-version removal.
-            foreach (var f in sourceFiles.Where(f => knownSources.Contains(f.FullName) && !preparedSources.Contains(f.FullName)))
+            foreach (var f in sourceFiles.Where(f => knownSources.Contains(f.Name) && !preparedSources.Contains(f.Name)))
             {
                 var own = localFragments.Where(fr =>
-                    string.Equals(fr.ManifestPath, f.FullName, StringComparison.OrdinalIgnoreCase)).ToList();
-                var (healthy, unchanged, manifest) = await Task.Run(() => CheckSourceVersion(f, own), ct);
+                    string.Equals(fr.SourceName, f.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+                var (healthy, unchanged, manifest) = await Task.Run(() => MatchSourceVersion(f, own), ct);
                 if (!healthy)
                     continue;
                 if (!unchanged)
@@ -93,10 +92,10 @@ public sealed partial class StorageService : IDisposable
             // Boxed so the parallel senders draw down one shared counter. Missing settings count
             // as zero space, so the value can start negative, which is why the log clamps it at 0.
             var quotaLeft = new StrongBox<long>(RemoteQuotaBytes(set.Item2?.HddSpace ?? 0) - saved.Sum(fr => fr.Cs));
-            var active = localFragments.Where(UnexpiredForPlacement).ToList();
+            var active = localFragments.Where(IsNotPendingDelete).ToList();
             var rsInfo = await Task.Run(() => QueryAllRsInfo(active), ct);
 
-            var cachePaths = new HashSet<string>(localFragments.Select(fr => fr.File.FullName), StringComparer.OrdinalIgnoreCase);
+            var cachePaths = new HashSet<string>(localFragments.Select(fr => fr.Path), StringComparer.OrdinalIgnoreCase);
             // Drops cached RS info for fragments no longer in the cache.
             foreach (var key in _rsInfoCache.Keys.Where(k => !cachePaths.Contains(k)))
                 _rsInfoCache.TryRemove(key, out _);
@@ -107,7 +106,7 @@ public sealed partial class StorageService : IDisposable
                 _log($"ПРЕДУПРЕЖДЕНИЕ: невозможно разместить файлов-фрагментов: {rsPlacement.Count} " +
                      $"(нет узлов с R1 > 0 и " +
                      $"свободным местом) — сохранены в cache для повторной попытки через 60 с: " +
-                     string.Join(", ", rsPlacement.Take(5).Select(r => r.File.Name)) + (rsPlacement.Count > 5 ? ", …" : ""));
+                     string.Join(", ", rsPlacement.Take(5).Select(r => r.Name)) + (rsPlacement.Count > 5 ? ", …" : ""));
             if (assign.Count == 0)
             {
                 _log($"Размещение: медиана R1 = {median:0.#}, узлов выше медианы: {others.Count}; передавать нечего");
@@ -116,7 +115,7 @@ public sealed partial class StorageService : IDisposable
 
             _log($"Размещение: медиана R1 = {median:0.#}, узлов для передачи: {assign.Count}, RS-фрагментов к распределению: {rsTarget}, свободная квота: {Math.Max(quotaLeft.Value, 0) / 1048576.0:0.#} МБ");
             // At most four sends run at once, and each returns the number of fragments it sent.
-            int[] results = await RunParallelAsync(assign.Values, 4, e => SendChunkAsync(e.Item1, e.Item2, degraded, quotaLeft));
+            int[] results = await RunParallelAsync(assign.Values, 4, e => PlaceOnNodeAsync(e.Item1, e.Item2, quotaLeft, degraded));
             _log($"Размещение завершено: передано файлов-фрагментов {results.Sum()}");
         }
         catch (OperationCanceledException)

@@ -143,7 +143,7 @@ public sealed partial class StorageService : IDisposable
     private async Task<int> UpdateReputationAsync(Database.TopoNode node, ProbeResult probe)
     {
         int index = ReputationIndex(node.MonthlyUptime, probe.Latency, probe.Cpu);
-        _log($"Узел {Label(node)}: U = {node.MonthlyUptime}, L = {Fmt(probe.Latency)}, C = {Fmt(probe.Cpu)}, " +
+        _log($"Узел {Label(node)}: U = {node.MonthlyUptime}, L = {FormatMs(probe.Latency)}, C = {FormatMs(probe.Cpu)}, " +
              $"SB = {(probe.Latency is not null ? 1 : 0)} → R = {index}");
         // The HWID reported by the peer in the session wins over the stored key.
         await Db.ShiftReputationAsync((probe.Hwid ?? node.Key), index);

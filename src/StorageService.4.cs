@@ -600,7 +600,7 @@ public sealed partial class StorageService : IDisposable
         catch (DecoderFallbackException) { return null; }
         var parsed = ParseFragmentName(name);
         // The name inside the metadata must agree with the user id and number in the fixed part.
-        if (parsed == null || parsed.Value.userId != userId || parsed.Value.number != number) return null;
+        if (parsed == null || parsed.Value.Owner != userId || parsed.Value.No != number) return null;
         var rs = ReadRsExt(header, pos, total, number);
         // pos + RsExtSize is where the fragment body starts.
         return rs == null ? null : new FragmentMeta(userId, total, number, name, fields[1], fields[2], pos + RsExtSize, rs);

@@ -56,7 +56,7 @@ public sealed partial class StorageService : IDisposable
 
     /// <summary>Разбор имени файла-фрагмента: 32-с + '_' + имя +
     /// '_' + тег + '_' + номер. Тег — всегда 5-симв. суффикс перед последним '_'.</summary>
-    public static (string UserId, string SourceName, int Number, string Version)? ParseFragmentName(string name)
+    public static (string Owner, string Source, int No, string Version)? ParseFragmentName(string name)
     {
         if (name.Length < 35 || name[32] != '_') return null;
         string uid = name[..32];
@@ -367,6 +367,11 @@ public sealed partial class StorageService : IDisposable
         return rs;
     }
 
+    /// <summary>rs_info активных файлов-фрагментов по имени; фрагменты без rs_info не входят.</summary>
+    private Dictionary<string, RsInfo> QueryAllRsInfo(List<LocalFragment> fragments) =>
+        fragments.Select(f => (f.Name, Rs: CachedRsInfo(f))).Where(x => x.Rs != null)
+            .ToDictionary(x => x.Name, x => x.Rs!, StringComparer.OrdinalIgnoreCase);
+
     /// <summary>Размещение списка файлов-фрагментов на одном узле в одном сеансе.</summary>
     private async Task<int> PlaceOnNodeAsync(Database.TopoNode node, List<LocalFragment> fragments, System.Runtime.CompilerServices.StrongBox<long> quotaLeft, IReadOnlySet<string> degraded)
     {
@@ -411,7 +416,7 @@ public sealed partial class StorageService : IDisposable
     {
         var aboveKeys = new HashSet<string>(above.Select(n => n.Key));   // RepIndex > медианы (#принцип_размещения_файлов_в_сети)
         // Unlike above, this list also includes nodes whose index equals the median.
-        var candidates = rated.Where(n => n.RepIndex >= median).ToList();
+        var candidates = rated.Where(n => n.Rs1 >= median).ToList();
         var spaceLeft = new Dictionary<string, long>();               // остаток квоты узла в байтах
         // HddSpaceRemote is in MiB; the planner works in bytes.
         foreach (var n in rated) spaceLeft[n.Key] = n.HddSpaceRemote * 1048576L;

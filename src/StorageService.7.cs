@@ -223,7 +223,7 @@ public sealed partial class StorageService : IDisposable
                     // The null-forgiving access holds because SearchOnNodeAsync keeps only names
                     // that ParseFragmentName accepted and whose user and number match the
                     // response.
-                    if (await Db.AddSavedDataAsync(hwid, name, count, null, ParseFragmentName(name)!.Value.version, recoverable: true)) added++;
+                    if (await Db.AddSavedDataAsync(hwid, name, count, null, ParseFragmentName(name)!.Value.Source, recoverable: true)) added++;
                 }
                 await Db.SetSavingSomethingAsync(hwid, true);
             }
@@ -269,12 +269,12 @@ public sealed partial class StorageService : IDisposable
                 // путей локально): имя берётся только формата фрагмента этого пользователя с номером,
                 // совпадающим с номером в ответе.
                 var p = ParseFragmentName(item.name);
-                if (!IsSafeFileName(item.name) || p == null || p.Value.uid != UserId || p.Value.fragnumericValue != item.count)
+                if (!IsSafeFileName(item.name) || p == null || p.Value.Owner != UserId || p.Value.No != item.count)
                     _log($"Узел {ip}: некорректный результат поиска отброшен: {Protocol.Shorten(line)}");
                 else if (items.Count < 100_000) items.Add(item);
             }
             _log($"Узел {ip}: найдено файлов-фрагментов {items.Count}");
-        }, degree: 1, expectedHwid: node.Hwid, fallback: node.Fallback);
+        }, connectAttempts: 1, expectedHwid: node.Hwid, fallbackIp: node.Fallback);
         return (hwid, items);
     }
 
@@ -399,7 +399,7 @@ public sealed partial class StorageService : IDisposable
                 // tried again.
                 if (_restoreFailedState.TryGetValue(name, out var lastState) && lastState == state) continue;
 
-                var error = await Task.Run(() => CombineFile(name, frags), ct);
+                var error = await Task.Run(() => RestoreSource(name, frags, ct), ct);
                 // Success forgets the remembered state, so a later failure for this source is
                 // reported again.
                 if (error == null) _restoreFailedState.TryRemove(name, out _);

@@ -342,9 +342,9 @@ public sealed partial class StorageService : IDisposable
 
     private static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars();
 
-    private void LogOk(string what) => _log("  ✓ " + what);
+    private void Info(string what) => _log("  ✓ " + what);
 
-    private void LogFail(List<string> list, string what)
+    private void Report(List<string> list, string what)
     {
         list.Add(what);
         _log("  ✗ " + what);

@@ -103,6 +103,7 @@ public sealed partial class StorageService : IDisposable
     private const long ReserveGrowThreshold = 134217728;
     private const long ReserveGrowStep = 134217728;
     private const long FreeSpaceMargin = 134217728;
+    private static class DataCodec { public const long Mebibyte = 1024 * 1024; }
     private long _pendingIncomingBytes;
     private int _reserveRunning;
     public const string PartialExtension = ".part";
@@ -141,10 +142,10 @@ public sealed partial class StorageService : IDisposable
 
     private readonly ConcurrentDictionary<string, byte> _rejectedSources = new(StringComparer.OrdinalIgnoreCase);
 
-    private readonly ConcurrentDictionary<string, (long Len, DateTime Stamp, RsInfo? Info)> _rsInfoCache
+    private readonly ConcurrentDictionary<string, (long Size, DateTime Written, RsInfo? Rs)> _rsInfoCache
         = new(StringComparer.OrdinalIgnoreCase);
 
-    private readonly ConcurrentDictionary<string, (long Len, DateTime Stamp, byte[] Hash)> _sourceHashCache
+    private readonly ConcurrentDictionary<string, (long Size, DateTime Time, byte[] Hash)> _sourceHashCache
         = new(StringComparer.OrdinalIgnoreCase);
 
     private readonly ConcurrentDictionary<string, byte> _newerVersionLogged
@@ -265,7 +266,7 @@ public sealed partial class StorageService : IDisposable
         _log(errors.Count == 0 && warnings.Count == 0
             ? "Проверка компонентов: все компоненты в порядке"
             : $"Проверка компонентов: ошибок {errors.Count}, предупреждений {warnings.Count}");
-        return new ComponentCheck(Errors: errors, Warnings: warnings, InternetOk: internetOk);
+        return new ComponentCheck(Errors: errors, Warnings: warnings, Internet: internetOk);
     }
 
     /// <summary>Проверяет, что в папку можно создать временный файл: создание папки и временного файла с
