@@ -664,8 +664,8 @@ public partial class Form1 : Form
         // This also creates the verification row if it is missing. The time shown is the last
         // start, not the last success.
         var verified = TaskFor("Верификация хранения").LastStart?.ToString("HH:mm") ?? "—";
-        var nodes = await _service.Db.GetTopoIpsAsync();
-        var files = await _service.Db.GetSavedFilesSummaryAsync();
+        var nodes = await _service.Db.GetTopoNodesAsync();
+        var files = await _service.Db.GetHomeFilesAsync();
         OnUi(() => lblSummary.Text = $"Узлов: {nodes?.Count ?? 0} · Файлов: {files?.Count ?? 0} · Верификация: {verified}");
         await RefreshHomeAsync();
     }

@@ -14,7 +14,7 @@ namespace GARDAFEN;
 
 public partial class Form1 : Form {
     private async Task RefreshSavedFilesAsync() {
-        var files = await _service.Db.GetSavedFilesSummaryAsync();
+        var files = await _service.Db.GetHomeFilesAsync();
         if (files is null) return; // соединение с БД закрыто (закрытие окна)
         OnUi(() => {
             lvSaveFiles.BeginUpdate();

@@ -127,7 +127,7 @@ public partial class Form1
         if (!_ready) return;
 
         var files = await _service.Db.GetHomeFilesAsync();
-        var nodes = await _service.Db.GetTopoIpsAsync();
+        var nodes = await _service.Db.GetTopoNodesAsync();
         // A missing total counts as 0 bytes.
         var used = (await _service.Db.GetStoredBytesAsync()).GetValueOrDefault();
         // Checked only after all three queries. If there is no file list, the screen keeps its

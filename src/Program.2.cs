@@ -343,7 +343,7 @@ public sealed partial class StorageService : IDisposable
             var temp = final + "." + Guid.NewGuid().ToString("N") + PartialExtension;
             try
             {
-                await using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write,
+                using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write,
                                                      FileShare.None, 0, FileOptions.Asynchronous))
                     await c.ReadBinaryAsync(fs, size, ct);
                 // The overwrite lets a repeated upload replace an existing fragment of the same

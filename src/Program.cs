@@ -26,7 +26,7 @@ namespace GARDAFEN
             //   GARDAFEN.exe --gardafen-delete <путь1> <путь2> ...
             // Пути передаются на обработку удаления.
             if (args.Length >= 2 && args[0] == "--gardafen-delete")
-                return ShellIntegration.Forward(args[1..]);
+                return ShellIntegration.Forward(args.Skip(1).ToArray());
 
             Application.Run(new Form1());
             return 0;

@@ -554,6 +554,38 @@ public sealed class ProxyService
         _ = task.ContinueWith(t => _incoming.TryRemove(t, out _), TaskScheduler.Default);
     }
 
+    /// <summary>Исходящий сеанс с узлом hwid через прокси proxyIp:45002. С probe — null, если прокси там нет
+    /// или он не соединил; без probe ошибка выбрасывается.</summary>
+    public async Task<Connection?> ConnectViaProxyAsync(string proxyIp, string hwid, bool probe = false)
+    {
+        var ct = _service.ShutdownToken;
+        Connection? c = null;
+        try
+        {
+            c = await Connection.ConnectAsync(proxyIp, ct, 45002);
+            await c.WriteLineAsync(Protocol.ProxyConnect(hwid, _service.Hwid!), ct, false);
+            var reply = await c.ReadLineAsync(ct);
+            if (reply != "011 connected")
+                throw new ProtocolException($"прокси {proxyIp} не соединил с узлом {Protocol.ShortHwid(hwid)}: {Shorten(reply, 200)}");
+            _knownProxies.TryAdd(proxyIp, 0);
+            // The relay's address stands for the peer, as 116 via_proxy announces it.
+            c.MarkProxied(proxyIp, null, null);
+            var session = c;
+            c = null;
+            return session;
+        }
+        catch (Exception ex) when (probe && ex is not OperationCanceledException)
+        {
+            // Only an address where nothing answers on 45002 is remembered as not a proxy.
+            if (ex is SocketException or TimeoutException) _notProxy[proxyIp] = DateTime.UtcNow;
+            return null;
+        }
+        finally
+        {
+            if (c != null) { await c.SendByeAsync(null); await c.DisposeAsync(); }
+        }
+    }
+
     // входящий сеанс через прокси: отдельное соединение склеивается с ним и передаётся обработчику сервера
     async Task AcceptIncomingAsync(string proxyIp, string sid, string from, string ip, CancellationToken ct)
     {

@@ -47,8 +47,8 @@ public sealed partial class StorageService : IDisposable
                 if (payload.Length <= 33 || payload[0] != 1) throw new CryptographicException("повреждённый блок");
                 // Range slicing copies, so key and secret are separate arrays from payload and
                 // each is zeroed on its own.
-                key = payload[1..33];
-                secret = payload[33..];
+                key = payload.AsSpan(1, 32).ToArray();
+                secret = payload.AsSpan(33).ToArray();
                 SetSession(s.Login, s.UserId, key, s.OpenKey, secret);
                 // SetSession now owns this array, so it must not be zeroed in finally. If
                 // SetSession throws, key is still set here and gets zeroed.
@@ -228,7 +228,8 @@ public sealed partial class StorageService : IDisposable
     /// <summary>Пара ключей подписи: открытый (base64 SPKI, имя пользователя и содержимое профиля) и закрытый (PKCS#8, секретный блок).</summary>
     private static (string PubB64, byte[] Pkcs8) GenerateSignKeys()
     {
-        using var rsa = RSA.Create(SignKeyBits);
+        // Mono's RSA.Create(bits) makes a 1024-bit key whatever is asked; this provider keeps the size.
+        using var rsa = new RSACryptoServiceProvider(SignKeyBits);
         return (Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()), rsa.ExportPkcs8PrivateKey());
     }
 
@@ -392,8 +393,8 @@ public sealed partial class StorageService : IDisposable
                 return (null, null, null);
             }
             // Range slicing copies, so zeroing plain afterwards leaves the returned arrays intact.
-            var pkcs8 = plain[(2 + userSaltLength)..];
-            var userSalt = plain[2..(2 + userSaltLength)];
+            var pkcs8 = plain.AsSpan(2 + userSaltLength).ToArray();
+            var userSalt = plain.AsSpan(2, userSaltLength).ToArray();
             CryptographicOperations.ZeroMemory(plain);
             return (userId, pkcs8, userSalt);
         }
@@ -568,7 +569,7 @@ public sealed partial class StorageService : IDisposable
                 // this field order.
                 var u = raw.AsSpan(p + 8, 16);                    // UUID: четыре, два, два (little-endian), восемь по порядку.
                 return u.IndexOfAnyExcept((byte)0x00) >= 0 && u.IndexOfAnyExcept((byte)0xff) >= 0
-                    ? new Guid(u).ToString("D").ToUpperInvariant()
+                    ? new Guid(u.ToArray()).ToString("D").ToUpperInvariant()
                     : null;                                        // Все нули или все FF: значения нет.
             }
             if (type == 127) return null;                         // Конец списка

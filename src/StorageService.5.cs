@@ -199,7 +199,7 @@ public sealed partial class StorageService : IDisposable
         input.ReadExactly(header);
         if (!header.AsSpan(0, 4).SequenceEqual(EncFileMagic) || header[4] != 1)
             throw new CryptographicException("Неизвестный формат зашифрованного файла");
-        byte[] baseNonce = header[5..];
+        byte[] baseNonce = header.AsSpan(5).ToArray();
 
         // Each stored chunk takes chunk + tagSize bytes, so this is a ceiling division. With a
         // payload of (1 MiB + 16) + 116 there are 2 chunks and lastLen is 100. A payload of
@@ -373,7 +373,7 @@ public sealed partial class StorageService : IDisposable
             .ToDictionary(x => x.Name, x => x.Rs!, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Размещение списка файлов-фрагментов на одном узле в одном сеансе.</summary>
-    private async Task<int> PlaceOnNodeAsync(Database.TopoNode node, List<LocalFragment> fragments, System.Runtime.CompilerServices.StrongBox<long> quotaLeft, IReadOnlySet<string> degraded)
+    private async Task<int> PlaceOnNodeAsync(Database.TopoNode node, List<LocalFragment> fragments, System.Runtime.CompilerServices.StrongBox<long> quotaLeft, HashSet<string> degraded)
     {
         int sent = 0;
         await RunSessionAsync(node.Ip, "размещение файлов-фрагментов", async (c, _) =>
@@ -537,7 +537,7 @@ public sealed partial class StorageService : IDisposable
         }
         if (resp != "201 ok_ready") throw new ProtocolException("Ожидался ответ 201, получено: " + Shorten(resp, 200));
         await c.WriteLineAsync(FileHeader(f.Name, size), ct);
-        await using (var fs = new FileStream(f.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 0, FileOptions.Asynchronous))
+        using (var fs = new FileStream(f.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 0, FileOptions.Asynchronous))
             await c.WriteBinaryAsync(fs, size, ct);
         resp = await ReadResponseAsync(c, ct);
         // Rejection after the transfer is raised as a protocol error, not returned as a refusal.

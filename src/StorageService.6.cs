@@ -429,7 +429,7 @@ public sealed partial class StorageService : IDisposable
         var recs = new List<(string, string, string, string)>();
         // Drops the empty piece after the final \r\n. For example, "a\r\nb\r\n" splits into a, b,
         // "" and gives two records.
-        foreach (var rec in text.Split("\r\n", StringSplitOptions.None)[..^1])
+        foreach (var rec in text.Split("\r\n", StringSplitOptions.None).SkipLast(1))
         {
             var r = ParseQueryCacheRecord(rec);
             if (r is null) return null;

@@ -117,7 +117,7 @@ public sealed partial class StorageService : IDisposable
                 var temp = final + "." + Guid.NewGuid().ToString("N") + PartialExtension;
                 try
                 {
-                    await using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0, FileOptions.Asynchronous))
+                    using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0, FileOptions.Asynchronous))
                         await c.ReadBinaryAsync(fs, size, ct);
                     var meta = ReadFragmentMeta(temp);
                     // Checks run in order: metadata parsed, fragment number matches, own-meta
@@ -412,7 +412,7 @@ public sealed partial class StorageService : IDisposable
             await c.WriteLineAsync(Protocol.DownloadError(name), ct);
             return;
         }
-        await using (fs)
+        using (fs)
         {
             var size = fs.Length;
             // Matches the downloader's 16 MiB limit; larger files get an error instead of a

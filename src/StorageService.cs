@@ -186,7 +186,7 @@ public sealed partial class StorageService : IDisposable
             TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
     }
 
-    /// <summary>Проверка компонентов: платформа (Windows и .NET 8), SQLite (topo.db), право записи в рабочие папки,
+    /// <summary>Проверка компонентов: платформа (Windows или Mono и .NET Framework 4.8), SQLite (topo.db), право записи в рабочие папки,
     /// права доступа к данным, свободное место на диске, свободный TCP-порт 45001, работоспособность
     /// AES-GCM/PBKDF2/SHA-512, доступ в интернет.</summary>
     public async Task<ComponentCheck> CheckComponentsAsync()
@@ -196,10 +196,11 @@ public sealed partial class StorageService : IDisposable
         List<string> warnings = new();
 
         // ОС и платформа.
-        if (OperatingSystem.IsWindows() && Environment.Version.Major >= 8)
+        // The build targets .NET Framework 4.8 (Environment.Version 4.x); Mono stands in for it off Windows.
+        if ((OperatingSystem.IsWindows() || Type.GetType("Mono.Runtime") != null) && Environment.Version.Major >= 4)
             Info($"платформа: {Environment.OSVersion.VersionString}, .NET {Environment.Version}");
         else
-            Report(errors, $"требуется Windows и .NET 8 (обнаружено: {Environment.OSVersion.VersionString}, .NET {Environment.Version})");
+            Report(errors, $"требуется Windows или Mono и .NET Framework 4.8 (обнаружено: {Environment.OSVersion.VersionString}, .NET {Environment.Version})");
 
         // SQLite.
         string? sqliteVersion = await Db.CheckSqliteAsync();
