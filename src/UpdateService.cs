@@ -1,4 +1,3 @@
-using System.Configuration;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http;
@@ -37,11 +36,8 @@ public sealed class UpdateService
         [JsonPropertyName("sha256")] public string Sha256 { get; set; }
     }
 
-    /// <summary>
-    /// Адрес манифеста; по умолчанию — appSettings «UpdateManifestUrl» из GARDAFEN.exe.config.
-    /// Пустой адрес отключает проверку.
-    /// </summary>
-    public string? ManifestUrl { get; set; } = ConfigurationManager.AppSettings["UpdateManifestUrl"];
+    // URL of the update server's manifest; unset turns the check off. A run points it at a local stand-in.
+    const string ManifestSetting = "GARDAFEN_UPDATE_URL";
 
     /// <summary>Создаёт службу обновлений; база данных ей не нужна.</summary>
     public UpdateService(Action<string> log, Database db) => _log = log;
@@ -52,10 +48,10 @@ public sealed class UpdateService
     /// </summary>
     public async Task<(Decision, Manifest?)> CheckAsync()
     {
-        string? url = ManifestUrl;
+        string? url = Environment.GetEnvironmentVariable(ManifestSetting);
         if (string.IsNullOrWhiteSpace(url))
         {
-            _log("Обновление ПО: адрес сервера обновлений не задан (UpdateManifestUrl в GARDAFEN.exe.config)");
+            _log("Обновление ПО: адрес сервера обновлений не задан (переменная окружения GARDAFEN_UPDATE_URL)");
             return (Decision.None, null);
         }
         try
