@@ -103,6 +103,8 @@ public partial class Form1 : Form
             grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells;
         }
         txtLog1.ReadOnly = true;
+        // With no filter selected (index -1) the log window would show no line at all.
+        cboLogFilter.SelectedIndex = 0;
         _logWriter = Task.Run(() => WriteLogFileAsync());
 
         _tasksTable.Columns.Add("Задача");

@@ -87,7 +87,7 @@ public sealed partial class StorageService : IDisposable
             cached.Size == f.Length && cached.Time == f.LastWriteTimeUtc)
             return cached.Hash;
         byte[] hash;
-        using (FileStream fs = new(f.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 0,
+        using (FileStream fs = new(f.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 1,
                                        FileOptions.SequentialScan))
             hash = SHA512.HashData(fs);
         _sourceHashCache[f.FullName] = (f.Length, f.LastWriteTimeUtc, hash);
@@ -344,7 +344,7 @@ public sealed partial class StorageService : IDisposable
             try
             {
                 using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write,
-                                                     FileShare.None, 0, FileOptions.Asynchronous))
+                                                     FileShare.None, 1, FileOptions.Asynchronous))
                     await c.ReadBinaryAsync(fs, size, ct);
                 // The overwrite lets a repeated upload replace an existing fragment of the same
                 // name.

@@ -569,7 +569,7 @@ public sealed class ProxyService
                 throw new ProtocolException($"прокси {proxyIp} не соединил с узлом {Protocol.ShortHwid(hwid)}: {Shorten(reply, 200)}");
             _knownProxies.TryAdd(proxyIp, 0);
             // The relay's address stands for the peer, as 116 via_proxy announces it.
-            c.MarkProxied(proxyIp, null, null);
+            c.MarkProxied(proxyIp, proxyIp, null);
             var session = c;
             c = null;
             return session;

@@ -242,7 +242,9 @@ public class ProxySettingsForm : Form
         //
         AcceptButton = btnOk;
         AutoScaleDimensions = new SizeF(8f, 20f);
-        AutoScaleMode = AutoScaleMode.Font;
+        // Not scaled by font: 8x20 is Segoe UI 9 at 120 dpi, and the much smaller net48 default font would
+        // shrink the 30 px buttons below the height at which Mono still draws their text.
+        AutoScaleMode = AutoScaleMode.None;
         CancelButton = btnCancel;
         ClientSize = new Size(400, 256);
         toolTip1.SetToolTip(txtHost, "Имя или IPv4-адрес прокси-сервера (TCP 45002), через который узел доступен, если его порт 45001 закрыт извне.");

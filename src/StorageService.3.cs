@@ -271,9 +271,11 @@ public sealed partial class StorageService : IDisposable
             var now = DateTime.UtcNow;
             var limit = Protocol.HostExchangeInterval + HostExchangeMargin;
             // This filters on the regular-check times: a node probed recently already swapped
-            // hosts there, because that probe runs with exchange: true.
-            var toCheck = nodes.Where(n => !_regularCheckTimes.TryGetValue(n.Key, out DateTime last)
-                                           || now - last >= limit).ToList();
+            // hosts there, because that probe runs with exchange: true. A node dialled for an
+            // exchange less than the limit ago is skipped too, or the peer answers 123.
+            var toCheck = nodes.Where(n => (!_regularCheckTimes.TryGetValue(n.Key, out DateTime last)
+                                           || now - last >= limit)
+                                           && (!_hostExchangeAttempts.TryGetValue(n.Key, out DateTime tried) || now - tried >= limit)).ToList();
             if (toCheck.Count == 0) return;
             foreach (Database.TopoNode n in toCheck)
                 _hostExchangeAttempts[n.Key] = now;

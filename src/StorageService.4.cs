@@ -559,9 +559,9 @@ public sealed partial class StorageService : IDisposable
 
     private static bool FragmentHashOk(string path, RsInfo rs)
     {
-        // A buffer size of 0 turns off FileStream's own buffering, since reads already use a 64
+        // A buffer size of 1 turns off FileStream's own buffering, since reads already use a 64
         // KiB array.
-        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 0, FileOptions.SequentialScan);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
         // The comparison takes the same time wherever the bytes differ, and it returns false when
         // the lengths differ.
         return CryptographicOperations.FixedTimeEquals(ComputeFragmentHash(fs, rs.FragmentHashOffset), rs.FragmentHash);

@@ -143,7 +143,7 @@ public sealed partial class StorageService : IDisposable
     {
         const int chunk = 1024 * 1024, tagSize = 16, nonceSize = 12;
         byte[] key = _userKey ?? throw new InvalidOperationException("Ключ шифрования пользователя не загружен");
-        using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 0, FileOptions.SequentialScan);
+        using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
         // CreateNew fails if the target already exists.
         using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA512);
@@ -187,7 +187,7 @@ public sealed partial class StorageService : IDisposable
     {
         const int chunk = 1024 * 1024, tagSize = 16, nonceSize = 12;
         byte[] key = _userKey ?? throw new InvalidOperationException("Ключ шифрования пользователя не загружен");
-        using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 0, FileOptions.SequentialScan);
+        using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
         using var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA512);
         using var aes = new AesGcm(key, tagSize);
@@ -442,9 +442,8 @@ public sealed partial class StorageService : IDisposable
             bool placed = placedAnywhere.Contains(f.Name);
             foreach (var pass in new[] { above, candidates })
             {
-                foreach (Database.TopoNode n in pass.Where(n => (placedOn.TryGetValue(n.Key, out var p) && p.Contains(f.Name)) ||
-                                                                (Load(GroupKey(f.SourceName, rsOf[f.Name].GroupIndex)).GetValueOrDefault(n.Key) != 0 &&
-                                                                 spaceLeft[n.Key] >= f.Size)))
+                // One main placement per fragment, on the least loaded node of the tier with room.
+                if (PickForUnplaced(pass, f, null) is { } n)
                 {
                     Place(n, f, null);
                     placed = true;
@@ -465,8 +464,8 @@ public sealed partial class StorageService : IDisposable
 
         int extraPlaced = 0;
         // The second pass runs in source and number order so the plan is deterministic. Each
-        // fragment gets one extra copy on a node that holds nothing of its group yet.
-        foreach (LocalFragment f in active.Where(f => rsOf.ContainsKey(f.Name))
+        // fragment placed in this run gets one extra copy on a node that holds nothing of its group yet.
+        foreach (LocalFragment f in active.Where(f => rsOf.ContainsKey(f.Name) && !placedAnywhere.Contains(f.Name))
             .OrderBy(f => f.SourceName, StringComparer.OrdinalIgnoreCase).ThenBy(f => f.Number))
         {
             Dictionary<string, int> group = Load(GroupKey(f.SourceName, rsOf[f.Name].GroupIndex));
@@ -537,7 +536,7 @@ public sealed partial class StorageService : IDisposable
         }
         if (resp != "201 ok_ready") throw new ProtocolException("Ожидался ответ 201, получено: " + Shorten(resp, 200));
         await c.WriteLineAsync(FileHeader(f.Name, size), ct);
-        using (var fs = new FileStream(f.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 0, FileOptions.Asynchronous))
+        using (var fs = new FileStream(f.Path, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.Asynchronous))
             await c.WriteBinaryAsync(fs, size, ct);
         resp = await ReadResponseAsync(c, ct);
         // Rejection after the transfer is raised as a protocol error, not returned as a refusal.

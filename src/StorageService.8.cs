@@ -117,7 +117,7 @@ public sealed partial class StorageService : IDisposable
                 var temp = final + "." + Guid.NewGuid().ToString("N") + PartialExtension;
                 try
                 {
-                    using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 0, FileOptions.Asynchronous))
+                    using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.Asynchronous))
                         await c.ReadBinaryAsync(fs, size, ct);
                     var meta = ReadFragmentMeta(temp);
                     // Checks run in order: metadata parsed, fragment number matches, own-meta
@@ -404,7 +404,7 @@ public sealed partial class StorageService : IDisposable
                 await c.WriteLineAsync(Protocol.DownloadNotFound(name), ct);
                 return;
             }
-            fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 0, FileOptions.Asynchronous);
+            fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.Asynchronous);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -175,10 +175,10 @@ public sealed partial class StorageService : IDisposable
 
     private static void AppendRandom(string path, long count, CancellationToken ct)
     {
-        // The buffer is 1 MiB and bufferSize 0 turns off FileStream buffering. Each block is
+        // The buffer is 1 MiB and bufferSize 1 turns off FileStream buffering (.NET Framework refuses 0). Each block is
         // filled with fresh random bytes before writing.
         var buf = new byte[1 << 20];
-        using var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.None, 0);
+        using var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.None, 1);
         while (count > 0)
         {
             ct.ThrowIfCancellationRequested();
@@ -307,7 +307,8 @@ public sealed partial class StorageService : IDisposable
     private static readonly TimeSpan RegularCheckHolderInterval = TimeSpan.FromHours(1);
     private static readonly TimeSpan RegularCheckMargin = TimeSpan.FromMinutes(5);
     private static readonly TimeSpan HostExchangeMargin = TimeSpan.FromSeconds(1);
-    private static readonly byte[] FragmentMagic = "GARDAFEN"u8.ToArray();
+    // Four bytes: the fixed part is magic 0–3, version 4, user id 5–36 (FixedMetaSize 45).
+    private static readonly byte[] FragmentMagic = "GARD"u8.ToArray();
     private static readonly byte[] RsExtMagic = "DSRS"u8.ToArray();
     private static readonly HashAlgorithmName SignHash = HashAlgorithmName.SHA256;
     private static readonly RSASignaturePadding SignPadding = RSASignaturePadding.Pkcs1;

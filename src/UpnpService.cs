@@ -85,7 +85,8 @@ public sealed class UpnpService
     /// <summary>Находит в описании роутера службу WANIPConnection или WANPPPConnection и её адрес управления.</summary>
     static async Task<(string Service, Uri Control)?> FindWanServiceAsync(HttpClient http, Uri location)
     {
-        var xml = XDocument.Parse(await http.GetStringAsync(location));
+        // Routers send charset="utf-8" with quotes, which ReadAsStringAsync of .NET Framework and Mono refuses.
+        var xml = XDocument.Load(await http.GetStreamAsync(location));
         XNamespace ns = "urn:schemas-upnp-org:device-1-0";
         var service = xml.Descendants(ns + "service").FirstOrDefault(s =>
             (string?)s.Element(ns + "serviceType") is { } type && (type.Contains(":WANIPConnection:") || type.Contains(":WANPPPConnection:")));
@@ -105,7 +106,7 @@ public sealed class UpnpService
         using var request = new HttpRequestMessage(HttpMethod.Post, control) { Content = new StringContent(body, Encoding.UTF8, "text/xml") };
         request.Headers.TryAddWithoutValidation("SOAPAction", $"\"{service}#{action}\"");
         using var response = await http.SendAsync(request);
-        string text = await response.Content.ReadAsStringAsync();
+        string text = Encoding.UTF8.GetString(await response.Content.ReadAsByteArrayAsync());
         if (response.IsSuccessStatusCode) return (text, null);
         string? code = Tag(text, "errorCode");
         return (null, code != null ? $"{code} {Tag(text, "errorDescription")}" : $"HTTP {(int)response.StatusCode}");
