@@ -427,8 +427,8 @@ public partial class Form1 : Form
                 await _updater.DownloadAndApplyAsync(manifest, dlg.Report, token);
                 dlg.AllowClose();          // скрипт обновления уже запущен
             };
-            dlg.ShowDialog(PromptOwner());
-            if (started && !_closing)      // ← уже в закрытии — второй вызов не нужен
+            // Only a finished download (OK from AllowClose) restarts; after an error the program keeps running.
+            if (dlg.ShowDialog(PromptOwner()) == DialogResult.OK && !_closing)      // ← уже в закрытии — второй вызов не нужен
             {
                 // Автоперезапуск стартует только после выхода процесса: ждать его бессмысленно
                 _updateRestart = true;

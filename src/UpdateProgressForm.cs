@@ -45,7 +45,7 @@ public class UpdateProgressForm : Form
     {
         _canClose = true;
         if (_failed) btnClose.Visible = true;
-        else Close();
+        else DialogResult = DialogResult.OK;   // closes the modal window and tells the caller to restart
     }
 
     /// <summary>Пока обновление идёт, пользователь не может закрыть окно.</summary>
@@ -91,8 +91,6 @@ public class UpdateProgressForm : Form
         //
         // UpdateProgressForm
         //
-        AutoScaleDimensions = new SizeF(8f, 20f);
-        AutoScaleMode = AutoScaleMode.Font;
         ClientSize = new Size(400, 138);
         Controls.Add(btnClose);
         Controls.Add(progress);
