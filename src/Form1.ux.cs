@@ -276,8 +276,9 @@ public partial class Form1
         }
     });
 
+    // InvokeOnClick, not PerformClick: PerformClick does nothing for a button on a tab page that is not shown.
     /// <summary>Повторяет кнопку поиска своих файлов.</summary>
-    private void btnHomeFind_Click(object sender, EventArgs e) => btnSearch.PerformClick();
+    private void btnHomeFind_Click(object sender, EventArgs e) => InvokeOnClick(btnSearch, EventArgs.Empty);
 
     private async void btnHomeDelete_Click(object sender, EventArgs e)
     {
@@ -290,8 +291,8 @@ public partial class Form1
         await ConfirmDeleteAsync(chosen);
     }
 
-    private void btnHomeKeyBackup_Click(object sender, EventArgs e) => btnKeyBackup.PerformClick();
-    private void btnHomeVerify_Click(object sender, EventArgs e) => btnVerif.PerformClick();
+    private void btnHomeKeyBackup_Click(object sender, EventArgs e) => InvokeOnClick(btnKeyBackup, EventArgs.Empty);
+    private void btnHomeVerify_Click(object sender, EventArgs e) => InvokeOnClick(btnVerif, EventArgs.Empty);
 
     private void lnkHomeOpenFolder_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) => OpenStorage();
 
@@ -438,7 +439,7 @@ public partial class Form1
     {
         // Menu Enabled is only refreshed when a menu opens, so it can be stale when the item is
         // triggered. The button's current state decides instead.
-        var item = Item(text, (_, _) => { if (button.Enabled) button.PerformClick(); }, keys);
+        var item = Item(text, (_, _) => { if (button.Enabled) InvokeOnClick(button, EventArgs.Empty); }, keys);
         // Shows "Del" in the menu without registering it. A real Delete shortcut is handled before
         // focused controls and would take the key away from text fields on the form.
         if (keys == Keys.Delete) // клавиша Del только показывается в меню
