@@ -1,6 +1,5 @@
 using System.Data;
 using System.Globalization;
-using System.Net;
 using Microsoft.Data.Sqlite;
 
 namespace GARDAFEN;
@@ -201,7 +200,7 @@ public sealed class Database
         Run<(PeerResult, string?)>("запись узла в topo", (PeerResult.Error, null), c =>
         {
             using var tx = c.BeginTransaction();
-            bool grey = IsGrey(remoteIp);
+            bool grey = Protocol.IsGreyIPv4(remoteIp);
             string column = grey ? "IPint" : "IPex";
             var rows = Query(c, $"SELECT {column} FROM topo WHERE HWID = $0", r => Get<string?>(r, 0), hwid);
             if (rows.Count == 0 && One<long>(c, "SELECT COUNT(*) FROM topo") >= MaxNodes)
@@ -460,12 +459,4 @@ public sealed class Database
     private static T Get<T>(SqliteDataReader r, int i) => r.IsDBNull(i) ? default! : r.GetFieldValue<T>(i);
 
     private static string Day(DateTime d) => d.ToString(DayFormat, CultureInfo.InvariantCulture);
-
-    /// <summary>Серый (не публичный) IPv4: 10/8, 172.16/12, 192.168/16, 100.64/10, 169.254/16.</summary>
-    private static bool IsGrey(string ip)
-    {
-        byte[] b = IPAddress.TryParse(ip, out var a) ? a.GetAddressBytes() : new byte[4];
-        return b[0] == 10 || b[0] == 172 && (b[1] & 0xF0) == 16 || b[0] == 192 && b[1] == 168
-               || b[0] == 100 && (b[1] & 0xC0) == 64 || b[0] == 169 && b[1] == 254;
-    }
 }

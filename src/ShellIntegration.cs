@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Reflection;
 using Microsoft.Win32;
 
 namespace GARDAFEN;
@@ -14,8 +13,7 @@ public static class ShellIntegration
     /// <summary>Регистрирует пункт «Удалить из ДСХД» для файлов текущего пользователя (HKCU, без прав администратора).</summary>
     public static void Register()
     {
-        // Environment.ProcessPath would name the mono binary under Mono.
-        string exe = Assembly.GetEntryAssembly()!.Location;
+        string exe = Environment.ProcessPath!;
         using var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\*\shell\GARDAFEN.Delete");
         key.SetValue("MUIVerb", "Удалить из ДСХД");
         key.SetValue("Icon", exe);

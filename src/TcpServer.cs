@@ -78,11 +78,7 @@ public sealed class TcpServer
         {
             try
             {
-                var client = await listener.AcceptTcpClientAsync();
-                // Without NoDelay, Nagle plus delayed ACK can hold back «131 pong» and spoil the
-                // latency that peers measure for this node.
-                client.NoDelay = true;
-                var c = new Protocol.Connection(client);
+                var c = new Protocol.Connection(await listener.AcceptTcpClientAsync());
                 // A session of its own on the pool, so a handler that completes synchronously
                 // never holds up the accept loop.
                 _ = Track(Task.Run(() => SessionAsync(c)));

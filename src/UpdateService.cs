@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -141,7 +140,7 @@ public sealed class UpdateService
     static void StartUpdater(string dir, string files)
     {
         string app = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        string exe = Assembly.GetEntryAssembly()!.Location;
+        string exe = Environment.ProcessPath!;
         int pid = Process.GetCurrentProcess().Id;
         ProcessStartInfo psi;
         if (Environment.OSVersion.Platform == PlatformID.Win32NT)

@@ -22,6 +22,7 @@ public sealed class UpnpService
 
     readonly Action<string> _log;
 
+    /// <summary>Создаёт службу UPnP с журналом действий ДСХД.</summary>
     public UpnpService(Action<string> log) => _log = log;
 
     /// <summary>Открывает внешний TCP-порт 45001 на роутере на порт 45001 этого узла. Не бросает исключений.</summary>

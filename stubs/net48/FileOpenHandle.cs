@@ -8,8 +8,8 @@ internal static class FileOpenHandle
     extension(File)
     {
         /// <summary>Открывает файл и возвращает его дескриптор для RandomAccess.</summary>
-        public static SafeFileHandle OpenHandle(string path, FileMode mode = FileMode.Open, FileAccess access = FileAccess.Read,
-            FileShare share = FileShare.Read, FileOptions options = FileOptions.None, long preallocationSize = 0)
+        public static SafeFileHandle OpenHandle(string path, FileMode mode, FileAccess access, FileShare share, FileOptions options,
+            long preallocationSize = 0)
         {
             // preallocationSize is only a hint; callers pass 0.
             var opener = new FileStream(path, mode, access, share, 1, options);

@@ -60,7 +60,7 @@ public sealed class UpnpRouter : IDisposable
             var datagram = await _udp.ReceiveAsync();
             string text = Encoding.ASCII.GetString(datagram.Buffer);
             string st = Regex.Match(text, @"^ST:\s*(\S+)", RegexOptions.IgnoreCase | RegexOptions.Multiline).Groups[1].Value;
-            if (!text.StartsWith("M-SEARCH ") || st is not (Igd or "ssdp:all" or "upnp:rootdevice")) continue;
+            if (!text.StartsWith("M-SEARCH ") || st != Igd) continue;
             Console.WriteLine($"M-SEARCH от {datagram.RemoteEndPoint}, ST {st}");
             byte[] reply = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=120\r\nEXT:\r\nLOCATION: {_location}\r\n" +
                 $"SERVER: Linux UPnP/1.0 upnp-router-stub\r\nST: {st}\r\nUSN: uuid:00000000-0000-0000-0000-000000000001::{st}\r\n\r\n");
