@@ -35,9 +35,9 @@ public sealed partial class StorageService : IDisposable
                 await PrepareFileAsync(f, ct);
 
             var oldVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // Known files without cache fragments are checked for changes. Each manifest is
-            // collected for old-version removal.
-            foreach (var f in sourceFiles.Where(f => knownSources.Contains(f.Name) && !preparedSources.Contains(f.Name)))
+            // Known files with cache fragments are checked for changes against them. Each manifest
+            // is collected for old-version removal.
+            foreach (var f in sourceFiles.Where(f => knownSources.Contains(f.Name) && preparedSources.Contains(f.Name)))
             {
                 var own = localFragments.Where(fr =>
                     string.Equals(fr.SourceName, f.Name, StringComparison.OrdinalIgnoreCase)).ToList();

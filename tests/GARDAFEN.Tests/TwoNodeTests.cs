@@ -242,6 +242,14 @@ public class TwoNodeTests(TwoNodeTests.Nodes f) : IClassFixture<TwoNodeTests.Nod
         Assert.Equal(fragments.Except(ofOne), B.Files("incoming_data"));
         Assert.DoesNotContain("one.bin", A.Files("outcoming_data"));
 
+        // A changed source (settled for a minute) is prepared again as a new version; its old fragments leave B.
+        string two = Path.Combine(A.Dir, "outcoming_data", "two.bin");
+        File.WriteAllBytes(two, new byte[6000]);
+        File.SetLastWriteTime(two, DateTime.Now.AddMinutes(-2));
+        await A.Run("placement");
+        Assert.NotEmpty(B.Files("incoming_data"));
+        Assert.Empty(B.Files("incoming_data").Intersect(fragments));
+
         // With A's link down the deletes stay in tmp; a retry older than 3 days reaches B.
         Nodes.Ip("-n tnA link set tnvA down");
         await A.Run("delete two.bin");
