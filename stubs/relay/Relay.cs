@@ -142,12 +142,14 @@ public sealed class Relay
         bool open = false;
         try
         {
-            var p = await Connection.ConnectAsync(c.RemoteIp);
+            // The node waits Timeout for 004: a connect that is silently dropped must be given up well before that.
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+            var p = await Connection.ConnectAsync(c.RemoteIp, cts.Token);
             open = true;
             await p.SendByeAsync(null);
             await p.DisposeAsync();
         }
-        catch (Exception ex) when (ex is SocketException or TimeoutException) { }
+        catch (Exception ex) when (ex is SocketException or TimeoutException or OperationCanceledException) { }
         await c.WriteLineAsync($"004 probe_result:{(open ? "open" : "closed")};{c.RemoteIp}", default, false);
     }
 
