@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -31,8 +30,6 @@ public sealed class UpdateService
         [JsonPropertyName("min_supported_version")] public Version MinSupportedVersion { get; set; }
         /// <summary>Адрес zip-пакета с файлами программы (может быть относительным к адресу манифеста).</summary>
         [JsonPropertyName("url")] public string Url { get; set; }
-        /// <summary>SHA-256 пакета в шестнадцатеричной записи.</summary>
-        [JsonPropertyName("sha256")] public string Sha256 { get; set; }
     }
 
     // URL of the update server's manifest; unset turns the check off. A run points it at a local stand-in.
@@ -59,8 +56,8 @@ public sealed class UpdateService
             var m = JsonSerializer.Deserialize<Manifest>(await http.GetStringAsync(url));
             // A manifest without a valid minimum would block the network by mistake, so it is
             // refused as a whole.
-            if (m?.Version == null || m.MinSupportedVersion == null || string.IsNullOrEmpty(m.Url) || string.IsNullOrEmpty(m.Sha256))
-                throw new InvalidDataException("в манифесте нет version, min_supported_version, url или sha256");
+            if (m?.Version == null || m.MinSupportedVersion == null || string.IsNullOrEmpty(m.Url))
+                throw new InvalidDataException("в манифесте нет version, min_supported_version или url");
             m.Url = new Uri(new Uri(url), m.Url).AbsoluteUri;
             bool newer = m.Version > CurrentVersion;
             var decision = CurrentVersion < m.MinSupportedVersion
@@ -77,7 +74,7 @@ public sealed class UpdateService
     }
 
     /// <summary>
-    /// Загружает пакет в tmp/update-&lt;версия&gt;, сверяет SHA-256, распаковывает и запускает скрипт, который
+    /// Загружает пакет в tmp/update-&lt;версия&gt;, распаковывает и запускает скрипт, который
     /// дождётся выхода этого процесса, заменит файлы программы и запустит её снова. Данные пользователя
     /// не трогаются: пакет содержит только файлы программы. Не бросает исключений: ошибка передаётся в
     /// <paramref name="report"/> с процентом -1; отмена возвращает управление, ничего не запустив.
@@ -112,12 +109,6 @@ public sealed class UpdateService
                         report($"Загрузка версии {m.Version}: {done / 1024} КБ", last = percent);
                 }
             }
-            string hash;
-            using (var sha = SHA256.Create())
-            using (var fs = File.OpenRead(zip))
-                hash = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
-            if (!hash.Equals(m.Sha256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("контрольная сумма SHA-256 пакета не совпадает с манифестом — пакет отклонён");
             ct.ThrowIfCancellationRequested();
             report("Распаковка…", 100);
             ZipFile.ExtractToDirectory(zip, files);

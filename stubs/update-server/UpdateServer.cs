@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -29,9 +28,8 @@ public sealed class UpdateServer : IDisposable
                         zip.CreateEntryFromFile(f, f == p ? Path.GetFileName(p) : f.Substring(p.Length + 1).Replace('\\', '/'));
             _package = ms.ToArray();
         }
-        using var sha = SHA256.Create();
         _manifest = Encoding.UTF8.GetBytes($"{{\"version\":\"{version}\",\"min_supported_version\":\"{minVersion}\"," +
-            $"\"url\":\"package.zip\",\"sha256\":\"{BitConverter.ToString(sha.ComputeHash(_package)).Replace("-", "")}\"}}");
+            $"\"url\":\"package.zip\"}}");
         _http.Prefixes.Add(prefix);
         _http.Start();
         new Thread(Serve) { IsBackground = true }.Start();

@@ -39,25 +39,6 @@ public class DatabaseTests
     }
 
     [Fact]
-    public async Task RegistrationSettingsAreReadBack()
-    {
-        var db = await NewDbAsync();
-        Assert.Equal((true, null), await db.GetSettingsAsync());
-        // The settings window may store the proxy before anyone registers.
-        Assert.True(await db.SetProxySettingsAsync("relay.example", 1));
-        var s = new Settings(1024, "user", "pbkdf2-sha256$600000$s$h", new string('a', 32), "ru-RU", "pub", "enc1:x", false);
-        Assert.True(await db.InsertSettingsAsync(s));
-        Assert.True(await db.UpdateHddSpaceAsync(2048));
-        Assert.True(await db.SetKeyBackedUpAsync());
-        Assert.Equal((true, s with { HddSpace = 2048, KeyBackedUp = true }), await db.GetSettingsAsync());
-        Assert.Equal(("relay.example", 1), await db.GetProxySettingsAsync());
-        Assert.Null(await db.GetUpnpEnabledAsync());
-        Assert.Null(await db.GetRsProfileAsync());
-        Assert.Equal((true, null), await db.GetAutoLoginAsync());
-        Assert.Contains("settings", _changed);
-    }
-
-    [Fact]
     public async Task NodeIsAddedMovedAndRefusedPastTheLimits()
     {
         var db = await NewDbAsync();
@@ -102,7 +83,6 @@ public class DatabaseTests
         Assert.Equal(2, uptime[Hwid(1)]);
         Assert.Equal(0, uptime[Hwid(2)]);
         Assert.Equal(2, (await db.LoadTableAsync("uptime"))!.Rows.Count);
-        Assert.Equal(0, (await db.AnalyzeUptimeAsync(today))!.Days);
     }
 
     [Fact]

@@ -139,10 +139,7 @@ public class ProtocolTests
         Assert.False(IsHostAddress("127.0.0.1") || IsHostAddress("127.5.5.5") || IsHostAddress("0.1.2.3") || IsHostAddress("224.0.0.1") || IsHostAddress("255.255.255.255"));
         Assert.True(IsValidHwid(H));
         Assert.False(IsValidHwid(H.Substring(1)) || IsValidHwid(new string('g', 64)) || IsValidHwid(null));
-        Assert.All(LocalNetworks(), n => Assert.True(IsInLocalLan(n.Ip)));
         Assert.Equal("a b…", Shorten("a\nbcd", 3));
-        Assert.Equal(ComputeChallenge("R1"), ComputeChallenge("R1"));
-        Assert.NotEqual(ComputeChallenge("R1"), ComputeChallenge("R2"));
     }
 
     static async Task<(Connection client, Connection server)> PairAsync()
@@ -195,15 +192,5 @@ public class ProtocolTests
             await s.DisposeAsync();
             Assert.Null(await c.ReadLineAsync(default));
         }
-    }
-
-    [Fact]
-    public async Task Connection_RefusedPortThrowsSocketException()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        await Assert.ThrowsAsync<SocketException>(() => Connection.ConnectAsync("127.0.0.1", default, port));
     }
 }

@@ -27,17 +27,4 @@ public class UpdateServiceTests : IDisposable
         using var server = Serve(version, min);
         Assert.Equal(expected, (await _updater.CheckAsync()).Item1);
     }
-
-    [Fact]
-    public async Task PackageWithOtherChecksumIsRefused()
-    {
-        using var server = Serve("1.6.0", "1.0.0");
-        var m = (await _updater.CheckAsync()).Item2!;
-        m.Sha256 = new string('0', 64);
-        var reports = new List<(string Text, int Percent)>();
-        await _updater.DownloadAndApplyAsync(m, (t, p) => reports.Add((t, p)), CancellationToken.None);
-        Assert.Equal(-1, reports[^1].Percent);
-        Assert.Contains("SHA-256", reports[^1].Text);
-        Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, "tmp", "update-1.6.0", "files")));
-    }
 }
