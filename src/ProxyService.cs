@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using static GARDAFEN.Protocol;
 
 namespace GARDAFEN;
@@ -37,7 +38,8 @@ public sealed class ProxyService
     volatile string _host = DefaultHost;
     volatile int _mode = (int)Mode.Auto;
     volatile string? _activeProxyIp;
-    (string Host, string? Ip, DateTime At) _resolved = ("", null, DateTime.MinValue);
+    // Boxed so that a reader outside _resolveLock never sees host, address and time of different lookups.
+    volatile StrongBox<(string Host, string? Ip, DateTime At)> _resolved = new(("", null, DateTime.MinValue));
     CancellationTokenSource _wake = new();
     DateTime _autoCheckedAt = DateTime.MinValue;
 
@@ -104,7 +106,7 @@ public sealed class ProxyService
         // The auto decision and the resolve cache are reset so the new host is judged from
         // scratch.
         _autoCheckedAt = DateTime.MinValue;
-        _resolved = ("", null, DateTime.MinValue);
+        _resolved = new(("", null, DateTime.MinValue));
         _log($"Прокси: настройки изменены — {host}, режим — {ModeText(mode)}");
         // цикл работы с прокси переоценивается при любом изменении
         Interlocked.Exchange(ref _wake, new CancellationTokenSource()).Cancel();
@@ -174,7 +176,7 @@ public sealed class ProxyService
         // A literal IPv4 host skips DNS and the cache.
         if (Protocol.IsValidIPv4(host)) return host;
 
-        var c = _resolved;
+        var c = _resolved.Value;
         // This fast path skips the lock. Failures are cached too, for 1 minute against 10 for a
         // found address, so an unreachable DNS is queried at most once a minute.
         if (c.Host == host && DateTime.UtcNow - c.At < (c.Ip != null ? ResolveCacheTime : ResolveFailCacheTime)) return c.Ip;
@@ -183,7 +185,7 @@ public sealed class ProxyService
         await _resolveLock.WaitAsync(ct);
         try
         {
-            c = _resolved;
+            c = _resolved.Value;
             // Checked again under the lock because a caller that waited here may find the lookup
             // already done by the previous holder.
             if (c.Host == host && DateTime.UtcNow - c.At < (c.Ip != null ? ResolveCacheTime : ResolveFailCacheTime)) return c.Ip;
@@ -207,7 +209,7 @@ public sealed class ProxyService
             }
             // This is logged only when the address differs from the cached one.
             if (ip != null && ip != c.Ip) _log($"Прокси {host}: адрес {ip}");
-            _resolved = (host, ip, DateTime.UtcNow);
+            _resolved = new((host, ip, DateTime.UtcNow));
             return ip;
         }
         finally

@@ -424,8 +424,9 @@ public sealed partial class StorageService : IDisposable
         var placedAnywhere = new HashSet<string>(saved.Select(s => s.FragName), StringComparer.OrdinalIgnoreCase);
         string GroupKey(string source, int fs) => $"{source}\n{fs}";
         var loads = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);   // ключ = файл или файл + GroupIndex → число фрагментов на узле
+        // Every group but the last holds the profile's N fragments, so fragment F is in group (F - 1) / N.
         var groupSize = active.Where(f => rsOf.ContainsKey(f.Name)).GroupBy(f => f.SourceName, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(g => g.Key, g => rsOf[g.First().Name].N, StringComparer.OrdinalIgnoreCase);
         foreach (Database.SavedFragment s in saved)
         {
             AddLoad(Load(s.IshodFileName), s.Node);                              // загрузка узлов по saved_data — без сетевых запросов

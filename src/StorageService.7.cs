@@ -388,7 +388,7 @@ public sealed partial class StorageService : IDisposable
             foreach (var name in sourceNames)
             {
                 ct.ThrowIfCancellationRequested();
-                var frags = cache.Where(f => f.SourceName == name).ToList();
+                var frags = cache.Where(f => string.Equals(f.SourceName, name, StringComparison.OrdinalIgnoreCase)).ToList();
 
                 // Неуспешная попытка повторяется только при изменении состава фрагментов — журнал не
                 // переполняется каждую проверку.

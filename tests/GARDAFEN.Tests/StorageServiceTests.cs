@@ -104,6 +104,29 @@ public class StorageServiceTests
     }
 
     [Fact]
+    public void PlacementCountsSavedFragmentsInTheirOwnGroup()
+    {
+        // A source under RS(8,4) in two groups, fragments 1-8 and 9-13; fragment 9 is already kept by node x.
+        var fragment = typeof(StorageService).GetNestedType("LocalFragment", BindingFlags.NonPublic)!;
+        var active = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(fragment))!;
+        var rsOf = new Dictionary<string, StorageService.RsInfo>();
+        for (int no = 1; no <= 13; no++)
+        {
+            string name = "a.bin_" + no;
+            active.Add(Activator.CreateInstance(fragment, name, "a.bin", no, 1000L, name, DateTime.MinValue, "v"));
+            rsOf[name] = new StorageService.RsInfo(1, 8, 4, no > 8 ? 1 : 0, 2, no > 8 ? 5 : 8, no > 8 ? 1 : 4, (no - 1) % 8,
+                StorageService.RsBlockSize, 5_000_000, 5_000_097, 0, [], [], 0);
+        }
+        var nodes = new List<Database.TopoNode> { new("x", "x", "198.51.100.1", null, 37, 0, true, 64), new("y", "y", "198.51.100.2", null, 37, 0, true, 64) };
+        var saved = new List<Database.SavedFragment> { new(1, "x", "a.bin_9", 9, "a.bin", 1000, "198.51.100.1", null) };
+        object plan = typeof(StorageService).GetMethod("PlanPlacement", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [nodes, 37.0, nodes, active, rsOf, saved])!;
+        var degraded = (HashSet<string>)plan.GetType().GetProperty("Degraded")!.GetValue(plan)!;
+        // A second copy goes to a node without the fragment's group: x is free of group 0 but holds group 1.
+        Assert.Equal(["a.bin_1", "a.bin_2", "a.bin_10"], rsOf.Keys.Where(n => n != "a.bin_9" && !degraded.Contains(n)));
+    }
+
+    [Fact]
     public async Task PeerStoresFindsDownloadsProvesAndDeletesAFragment()
     {
         // The owner node: its fragment, its HWID and its signing key, as its client uses them.
