@@ -77,7 +77,7 @@ public sealed partial class StorageService : IDisposable
             : null;
     }
 
-    /// <summary>Почему имя входного файла (#имена_передаваемых_файлов) нельзя использовать в имени файла-фрагмента.</summary>
+    /// <summary>Почему имя входного файла нельзя использовать в имени файла-фрагмента.</summary>
     private string? SourceNameProblem(string name)
     {
         if (name.Contains(';')) return "имя содержит «;»";
@@ -88,10 +88,10 @@ public sealed partial class StorageService : IDisposable
         return null;
     }
 
-    // ---------- кодирование уровней защиты (#режимы_защиты) ----------
+    // ---------- кодирование уровней защиты ----------
     public static RsProfile? FindRsProfile(int id) => RsProfiles.FirstOrDefault(p => p.Id == id);
 
-    /// <summary>Разбивка зашифрованного файла-исходника на группы и фрагменты данных (#разбивка_данных_на_файлы).</summary>
+    /// <summary>Разбивка зашифрованного файла-исходника на группы и фрагменты данных.</summary>
     private static List<RsGroup> RsLayout(RsProfile p, long encryptedSize, int blockSize)
     {
         long groupCapacity = (long)p.K * blockSize;
@@ -300,7 +300,7 @@ public sealed partial class StorageService : IDisposable
                         int want = (int)Math.Clamp(srcEnd - pos, 0, len);
                         int got = want > 0 ? ReadAt(src, dataBuf[i].AsSpan(0, want), pos) : 0;
                         if (got != want) throw new IOException("Зашифрованный файл короче ожидаемого");
-                        dataBuf[i].AsSpan(got, len - got).Clear();      // хвост последнего фрагмента = дополнительные 0x00 (#размер_фрагментов)
+                        dataBuf[i].AsSpan(got, len - got).Clear();      // хвост последнего фрагмента = дополнительные 0x00
                         fs[i].Write(dataBuf[i], 0, len);
                     }
                     // Parity is computed slice by slice at the same offset j of every shard, so 64
@@ -384,7 +384,7 @@ public sealed partial class StorageService : IDisposable
             {
                 // The size is reserved before sending and returned if the result is anything but
                 // success, so concurrent sessions sharing quotaLeft never overcommit.
-                if (Interlocked.Add(ref quotaLeft.Value, -f.Size) < 0)   // не перелилось за квоту hdd_space_remote / 10 (#квота_места_в_сети)
+                if (Interlocked.Add(ref quotaLeft.Value, -f.Size) < 0)   // не перелилось за квоту hdd_space_remote / 10
                 {
                     Interlocked.Add(ref quotaLeft.Value, f.Size);
                     _log($"Размещение на {ip} остановлено: исчерпана квота hdd_space / {RemoteQuotaRatio}");
@@ -408,13 +408,13 @@ public sealed partial class StorageService : IDisposable
         return sent;
     }
 
-    /// <summary>Алгоритм размещения (#принцип_размещения_файлов_в_сети): первый проход — основное размещение
+    /// <summary>Алгоритм размещения: первый проход — основное размещение
     /// каждого файла-фрагмента (узлы выше медианы, затем не ниже медианы), второй — дополнительное размещение
     /// на узел, где ещё нет фрагментов той же группы. Размещение вне этих узлов отмечается как деградация.</summary>
     private static PlacementPlan PlanPlacement(List<Database.TopoNode> rated, double median,
         List<Database.TopoNode> above, List<LocalFragment> active, Dictionary<string, RsInfo> rsOf, List<Database.SavedFragment> saved)
     {
-        var aboveKeys = new HashSet<string>(above.Select(n => n.Key));   // RepIndex > медианы (#принцип_размещения_файлов_в_сети)
+        var aboveKeys = new HashSet<string>(above.Select(n => n.Key));   // RepIndex > медианы
         // Unlike above, this list also includes nodes whose index equals the median.
         var candidates = rated.Where(n => n.Rs1 >= median).ToList();
         var spaceLeft = new Dictionary<string, long>();               // остаток квоты узла в байтах
@@ -434,7 +434,7 @@ public sealed partial class StorageService : IDisposable
                 AddLoad(Load(GroupKey(s.IshodFileName, (int)((s.FragNum - 1) / gsz))), s.Node);
         }
         var plans = new Dictionary<string, (Database.TopoNode Node, List<LocalFragment> Fragments)>();
-        var runLoad = new Dictionary<string, int>();                  // загрузка узлов этим проходом (#справедливость_при_размещении)
+        var runLoad = new Dictionary<string, int>();                  // загрузка узлов этим проходом
         var degraded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var unplaced = new List<LocalFragment>();
 

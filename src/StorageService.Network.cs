@@ -6,14 +6,14 @@ using System.Text;
 namespace GARDAFEN;
 
 /// <summary>
-/// Сетевая часть узла: установление соединения по алгоритму 1, обмен
+/// Сетевая часть узла: установление соединения, обмен
 /// информацией о доступном месте и известными узлами, обработка
 /// входящих запросов.
 /// </summary>
 public sealed partial class StorageService : IDisposable
 {
     /// <summary>
-    /// Рукопожатие на стороне инициатора (алгоритм 1, шаги 3–15):
+    /// Рукопожатие на стороне инициатора:
     /// версия и первичная информация запрашиваются именно у узла по
     /// известному IP-адресу. expectedHwid — HWID узла, заявленный при
     /// выборе пира; null — для backup-пира с неизвестным HWID.
@@ -71,7 +71,7 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Обмен узлами с узлом-инициатором (алгоритм 6).
+    /// Обмен узлами с узлом-инициатором.
     /// </summary>
     private async Task ExchangeHostsAsync(Protocol.Connection c, CancellationToken ct)
     {

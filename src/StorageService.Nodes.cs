@@ -30,7 +30,7 @@ public sealed partial class StorageService : IDisposable
                                    || (x.IpEx is null && x.IpInt is null))
             {
                 rejected++;   // (пустой HWID, пустой IP из команды, HWID собственного узла)
-                continue;     // «запись игнорируется» (задание 3 п.7.3)
+                continue;     // «запись игнорируется»
             }
             if (seen.Add(h.Value.Hwid))  // повтор в одном ответе игнорируется
                 result.Add(h.Value);
@@ -39,7 +39,7 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Ручное добавление хоста (задание 3 п.7.3): сеанс с указанным адресом и обмен узлами,
+    /// Ручное добавление хоста: сеанс с указанным адресом и обмен узлами,
     /// если узел есть в topo.
     /// </summary>
     public async Task AddHostAsync(string ipText)
@@ -63,7 +63,7 @@ public sealed partial class StorageService : IDisposable
             _log($"Адрес {ip} не может быть адресом узла (служебный, multicast или зарезервированный)");
             return;
         }
-        // Серый адрес только из ЛВС этого узла (задание 3 п.7.3).
+        // Серый адрес только из ЛВС этого узла.
         bool gray = IsGreyIPv4(ip);
         if (gray && !IsInLocalLan(ip))
         {
@@ -84,20 +84,20 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Доступность узла: подключение и 130 ping (задание 3 п.7.4).
+    /// Доступность узла: подключение и 130 ping.
     /// </summary>
     public Task PingAsync(string ip, string? hwid = null, string? fallbackIp = null) =>
         ProbeNodeAsync(ip, hwid, "ping", exchange: false, ping: true, etalon: false, fallbackIp: fallbackIp);
 
     /// <summary>
-    /// Эталонное задание: подключение и выполнение эталонного задания узлом (задание 3 п.7.5).
+    /// Эталонное задание: подключение и выполнение эталонного задания узлом.
     /// </summary>
     public Task EtalonAsync(string ip, string? hwid = null, string? fallbackIp = null) =>
         ProbeNodeAsync(ip, hwid, "эталонное задание", exchange: false, ping: false, etalon: true, fallbackIp: fallbackIp);
 
-    // --- Задание 5 п.5.1: репутационный индекс R ---
+    // --- Репутационный индекс R ---
 
-    /// <summary>Расчёт репутационного индекса всех узлов по топологии topo (задание 5 п.5.1).</summary>
+    /// <summary>Расчёт репутационного индекса всех узлов по топологии topo.</summary>
     public async Task CalculateReputationAsync()
     {
         // Exchange returns the old flag, so only the caller that turns 0 into 1 runs. The finally
@@ -111,14 +111,14 @@ public sealed partial class StorageService : IDisposable
         {
             _log("▶ Функция расчёта репутационного индекса");
             List<Database.TopoNode>? nodes = await Db.GetTopoNodesAsync();
-            if (nodes is null) return;   // ошибка SQLite уже записана в журнал (задание 3 п.12)
+            if (nodes is null) return;   // ошибка SQLite уже записана в журнал
             if (nodes.Count == 0)
             {
                 _log("Таблица topo пуста — рассчитывать нечего");
                 return;
             }
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            // Проверки разных узлов независимы — выполняются параллельно (задание 5 п.5.1).
+            // Проверки разных узлов независимы — выполняются параллельно.
             int[] indices = await RunParallelAsync(nodes, 16,
                 async node =>
                 {
@@ -138,7 +138,7 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Расчёт R узла и сохранение его в базе (задание 5 п.5.1).
+    /// Расчёт R узла и сохранение его в базе.
     /// </summary>
     private async Task<int> UpdateReputationAsync(Database.TopoNode node, ProbeResult probe)
     {
@@ -151,7 +151,7 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Репутационный индекс R по функции задания 5 п.5.1:
+    /// Репутационный индекс R:
     /// R = (0,6·min(U/30;1) + 0,25·(1 − min(L/500;1)) + 0,15·(1 − min(C/2000;1))) · 100, округление к ближайшему целому.
     /// L — латентность соединения в мс, C — время выполнения эталонного задания в мс.
     /// Неопределённое L (узел недоступен) даёт R = 0. Неопределённое C трактуется как худшее
@@ -195,11 +195,11 @@ public sealed partial class StorageService : IDisposable
         }));
     }
 
-    /// <summary>Регулярная проверка доступности всех узлов из базы (задание 3 п.7.2).</summary>
+    /// <summary>Регулярная проверка доступности всех узлов из базы.</summary>
     public Task RegularCheckAsync() => RunRegularCheckAsync(onlyDue: false);
 
     /// <summary>
-    /// Регулярная проверка по таймеру работы программы (задание 3 п.7.1): проверяются только узлы,
+    /// Регулярная проверка по таймеру работы программы: проверяются только узлы,
     /// у которых истёк интервал проверки (у хранящих данные — свой интервал).
     /// Повторный запуск во время выполнения пропускается.
     /// </summary>
@@ -215,7 +215,7 @@ public sealed partial class StorageService : IDisposable
         try
         {
             List<Database.TopoNode>? nodes = await Db.GetTopoNodesAsync();
-            if (nodes is null) return;   // ошибка SQLite уже записана в журнал (задание 3 п.12)
+            if (nodes is null) return;   // ошибка SQLite уже записана в журнал
             if (nodes.Count == 0)
             {
                 if (!onlyDue)
@@ -259,7 +259,7 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Периодический обмен узлами с узлами из topo (задание 3 п.7.2); повторный запуск пропускается.
+    /// Периодический обмен узлами с узлами из topo; повторный запуск пропускается.
     /// </summary>
     public async Task HostExchangeAsync()
     {
@@ -267,7 +267,7 @@ public sealed partial class StorageService : IDisposable
         try
         {
             List<Database.TopoNode>? nodes = await Db.GetTopoNodesAsync();
-            if (nodes is null || nodes.Count == 0) return;   // ошибка SQLite уже записана в журнал (задание 3 п.12)
+            if (nodes is null || nodes.Count == 0) return;   // ошибка SQLite уже записана в журнал
             var now = DateTime.UtcNow;
             var limit = Protocol.HostExchangeInterval + HostExchangeMargin;
             // This filters on the regular-check times: a node probed recently already swapped
@@ -292,9 +292,9 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Контроль таблиц узла (задание 3 п.7.3):
+    /// Контроль таблиц узла:
     /// — устаревшие файлы-фрагменты в actual_files: файл удаляется из incoming_data, запись — из actual_files;
-    /// — удаление узлов-мусора с репутацией 0 и uptime 0 (задание 5 п.5.2);
+    /// — удаление узлов-мусора с репутацией 0 и uptime 0;
     /// — удаление записей topo без подтверждения.
     /// </summary>
     public async Task ControlAsync()
@@ -319,7 +319,7 @@ public sealed partial class StorageService : IDisposable
     {
         _log("▶ Функция контроля: устаревшие файлы-фрагменты");
         Database.ExpiredFiles? expired = await Db.GetExpiredActualFilesAsync(DateTime.Today);
-        if (expired is null) return;   // ошибка SQLite уже записана в журнал (задание 3 п.12)
+        if (expired is null) return;   // ошибка SQLite уже записана в журнал
         if (expired.Malformed > 0)
             _log($"ПРЕДУПРЕЖДЕНИЕ: в actual_files записей без корректного last_access: {expired.Malformed} — пропущены");
         int deleted = 0, busy = 0;
@@ -357,7 +357,7 @@ public sealed partial class StorageService : IDisposable
     {
         _log("▶ Функция контроля: удаление узлов-мусора");
         Database.GarbageNodes? garbage = await Db.DeleteGarbageNodesAsync();
-        if (garbage is null) return;   // ошибка SQLite уже записана в журнал (задание 3 п.12)
+        if (garbage is null) return;   // ошибка SQLite уже записана в журнал
         _log(garbage.Ips.Count == 0
             ? "Узлов с репутацией 0 и uptime 0 для удаления нет"
             : $"Удалено узлов с репутацией 0 и uptime 0: {garbage.Ips.Count} " +
@@ -369,14 +369,14 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Анализ журнала uptime (задание 5 п.2): по записям за завершённые сутки monthly_uptime
+    /// Анализ журнала uptime: по записям за завершённые сутки monthly_uptime
     /// узлов изменяется на ±1, учтённые записи удаляются.
     /// </summary>
     public async Task AnalyzeUptimeAsync()
     {
         _log("▶ Функция анализа доступности узлов");
         Database.UptimeAnalysis? result = await Db.AnalyzeUptimeAsync(DateTime.Today);
-        if (result is null) return;   // ошибка SQLite уже записана в журнал (задание 3 п.12)
+        if (result is null) return;   // ошибка SQLite уже записана в журнал
         _log(result.Days == 0
             ? "В uptime нет записей за завершённые сутки"
             : $"Проанализировано суток: {result.Days}; monthly_uptime +1: {result.Increased}, −1: {result.Decreased}, " +
@@ -385,7 +385,7 @@ public sealed partial class StorageService : IDisposable
 
     /// <summary>
     /// Сеанс с узлом: при необходимости обмен узлами, проверка латентности (130 ping) и эталонное
-    /// задание (задания 3 п.7.2, 5 п.5.2). Результат ping записывается в uptime.
+    /// задание. Результат ping записывается в uptime.
     /// </summary>
     private async Task<ProbeResult> ProbeNodeAsync(string ip, string? hwid, string operation,
         bool exchange, bool ping, bool etalon, bool etalonOnlyIfOnline = false, string? fallbackIp = null)
@@ -425,7 +425,7 @@ public sealed partial class StorageService : IDisposable
             }
         }, connectAttempts: ping ? 3 : 1, expectedHwid: hwid, onStart: () => started = true,
             fallbackIp: fallbackIp, connectFailures: connectFailures);
-        // Сеанс запускался, но ping не выполнен — узел недоступен (задание 5 п.5.2).
+        // Сеанс запускался, но ping не выполнен — узел недоступен.
         if (ping && !pingRecorded && started)
             await RecordPingAsync(Label(ip, hwid), hwid ?? ip, available: false);
         // peer stays null when no session body ran; UpdateReputationAsync then keys the record by
@@ -434,8 +434,8 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Журналирует недоступность узла по <c>130 ping</c> (задание 3 п.7.1, 7.2) и сохраняет
-    /// факт попытки в uptime (задание 5 п.5.2).
+    /// Журналирует недоступность узла по <c>130 ping</c> и сохраняет
+    /// факт попытки в uptime.
     /// </summary>
     private async Task RecordPingAsync(string label, string node, bool available)
     {
@@ -446,8 +446,8 @@ public sealed partial class StorageService : IDisposable
 
     /// <summary>
     /// Обмен 130 ping / 131 pong: ответ ждётся в пределах <see cref="Protocol.PingTimeout"/>,
-    /// между попытками — пауза до <see cref="Protocol.PingRetryInterval"/> от начала попытки
-    /// (задания 3 п.3, 5 п.5.2). Посторонние и запоздавшие ответы отбрасываются.
+    /// между попытками — пауза до <see cref="Protocol.PingRetryInterval"/> от начала попытки.
+    /// Посторонние и запоздавшие ответы отбрасываются.
     /// </summary>
     private async Task<double?> PingProbeAsync(Connection c, CancellationToken ct, int attempts = 3)
     {
@@ -473,7 +473,7 @@ public sealed partial class StorageService : IDisposable
                 }
                 if (reply == "131 pong")
                 {
-                    double ms = sw.Elapsed.TotalMilliseconds;   // Latency по правилу 2 задания 5 п.5.2
+                    double ms = sw.Elapsed.TotalMilliseconds;   // Latency
                     _log($"Узел {ip}: Latency = {ms:0.###} мс (попытка {attempt} из {attempts})");
                     return ms;
                 }
@@ -497,11 +497,11 @@ public sealed partial class StorageService : IDisposable
                 }
             }
         }
-        return null;   // по правилу 4 задания 5 п.5.2: uptime 0, cpu не считать
+        return null;   // uptime 0, cpu не считать
     }
 
     /// <summary>
-    /// Эталонное задание (задания 3 п.7.3, 5 п.5.3): случайная строка R длиной 1024 символа,
+    /// Эталонное задание: случайная строка R длиной 1024 символа,
     /// ожидаемый результат вычисляется параллельно отправке задания.
     /// Возвращает C в мс; null — узел вернул неверный результат.
     /// </summary>
@@ -509,16 +509,16 @@ public sealed partial class StorageService : IDisposable
     {
         _log("▶ Функция выполнения эталонного задания");
         string ip = c.Peer;
-        // R генерируется криптостойким источником случайных чисел (задания 3 п.3, 5 п.5.3).
+        // R генерируется криптостойким источником случайных чисел.
         string payload = RandomNumberGenerator.GetString(ChallengeAlphabet, MaxMetaField);
-        // Ожидаемый результат вычисляется параллельно отправке задания (задание 5 п.5.3).
+        // Ожидаемый результат вычисляется параллельно отправке задания.
         Task<string> expectedTask = Task.Run(() => ComputeChallenge(payload));
         string cmd = c.SignRequest(CpuRequest(payload));
         // Started after signing, so C covers transfer plus the peer's work, not our signature.
         var sw = Stopwatch.StartNew();
         await c.WriteLineAsync(cmd, ct, true);
         string reply = await ReadResponseAsync(c, ct);
-        double ms = sw.Elapsed.TotalMilliseconds;   // задание 5 п.5.2 C
+        double ms = sw.Elapsed.TotalMilliseconds;   // C
         // A reply other than 141 throws. RunSessionOnAsync logs it, and cpu stays null.
         string payloadResult = ParseCpuResponse(reply) ?? throw new ProtocolException(
             $"Ожидался ответ 141, получено: {Shorten(reply)}");
@@ -534,7 +534,7 @@ public sealed partial class StorageService : IDisposable
     }
 
     // ------------------------------------------------------------------
-    // Общая обвязка: подключение, рукопожатие, обмен узлами (задания 3 п.7.2, п.7.4)
+    // Общая обвязка: подключение, рукопожатие, обмен узлами
     // ------------------------------------------------------------------
 
     private async Task RunSessionAsync(
@@ -553,7 +553,7 @@ public sealed partial class StorageService : IDisposable
             _log($"Некорректный адрес узла: «{Shorten(ip, 40)}»");
             return;
         }
-        if (NetworkBlocked)   // задание 7 п.6.3: сетевые операции заблокированы
+        if (NetworkBlocked)   // сетевые операции заблокированы
         {
             _log($"Сетевая операция «{operation}» ({label}) заблокирована: версия ПО не поддерживается, требуется обновление");
             return;
@@ -571,7 +571,7 @@ public sealed partial class StorageService : IDisposable
         bool canFallback = fallbackIp is not null && fallbackIp != ip && IsHostAddress(fallbackIp);
         if (await RunSessionOnAsync(ip, label, operation, body, connectAttempts, expectedHwid, canFallback, connectFailures))
             return;
-        // Задания 3 п.2, п.7.3, 7.4: по IPex недоступен — попытка по внутреннему адресу.
+        // По IPex недоступен — попытка по внутреннему адресу.
         _log($"Узел {label}: по адресу {ip} сеанс не установлен — попытка по IPint {fallbackIp}");
         // retryable is false, so this second address never triggers a further attempt.
         // connectFailures carries over from the first address.
@@ -580,12 +580,12 @@ public sealed partial class StorageService : IDisposable
 
     /// <summary>
     /// Сеанс с узлом по данному адресу; возвращает true, если дальнейшие попытки не нужны.
-    /// Любая ошибка записывается в журнал (задание 3 п.12). Попытка по резервному адресу нужна
+    /// Любая ошибка записывается в журнал. Попытка по резервному адресу нужна
     /// только при ошибке до завершения рукопожатия.
     /// </summary>
     /// <remarks>
     /// <c>connectFailures</c> — счётчик неудачных попыток подключения; по резервному адресу не
-    /// сбрасывается, а позволяет проверке ping (задание 5 п.5.2) учесть пропущенные подключения.
+    /// сбрасывается, а позволяет проверке ping учесть пропущенные подключения.
     /// </remarks>
     private async Task<bool> RunSessionOnAsync(
         string ip, string label, string operation, Func<Connection, CancellationToken, Task> body,
@@ -603,7 +603,7 @@ public sealed partial class StorageService : IDisposable
             // Only peers already in topo with a known HWID get their LAN type updated.
             if (expectedHwid is not null && conn.PeerInTopo)   // 1 — серый адрес, 2 — белый
                 await Db.SetLanAsync(expectedHwid, IsGreyIPv4(ip) ? 1 : 2);
-            await AnnounceProxyAsync(conn, CancellationToken.None);   // задание 3 п.7.3 обход фаервола, команда 116
+            await AnnounceProxyAsync(conn, CancellationToken.None);   // обход фаервола, команда 116
             await body(conn, CancellationToken.None);
         }
         catch (Exception ex)
@@ -617,7 +617,7 @@ public sealed partial class StorageService : IDisposable
         {
             if (conn is not null)
             {
-                // Задание 3 п.1.2: bye отправляется перед каждым закрытием;
+                // bye отправляется перед каждым закрытием;
                 // если узел ещё не прислал свой bye — он ожидается.
                 bool wasBye = conn.PeerSaidBye;
                 await conn.SendByeAsync(_log);
@@ -632,7 +632,7 @@ public sealed partial class StorageService : IDisposable
 
     /// <summary>
     /// Подключение к адресу: через прокси, если адрес известен как прокси; иначе напрямую на порт 45001
-    /// с повторами, а если порт закрыт — проверка прокси на 45002 (задание 3 п.7.3: обход фаервола).
+    /// с повторами, а если порт закрыт — проверка прокси на 45002 (обход фаервола).
     /// </summary>
     private async Task<Connection> ConnectNodeAsync(string ip, string label, int connectAttempts, string? expectedHwid, int[]? connectFailures = null)
     {
@@ -646,7 +646,7 @@ public sealed partial class StorageService : IDisposable
         }
         Connection conn;
         int attempt = 1;
-        while (true)   // повтор подключения тем же адресом (задание 3 п.1.1: повторов может быть несколько)
+        while (true)   // повтор подключения тем же адресом (повторов может быть несколько)
         {
             var sw = Stopwatch.StartNew();
             try
@@ -661,7 +661,7 @@ public sealed partial class StorageService : IDisposable
                     // Only failures that will be retried are counted; the final failure is not.
                     if (connectFailures is not null) connectFailures[0]++;
                     _log($"ОШИБКА СЕТИ (подключение, {label}): {ex.GetType().Name}: {ex.Message} — попытка {attempt} из {connectAttempts}");
-                    // пауза до PingRetryInterval от начала попытки (задание 3 п.1.1)
+                    // пауза до PingRetryInterval от начала попытки
                     if (Protocol.PingRetryInterval - sw.Elapsed is { } backoff && backoff > TimeSpan.Zero)
                         await Task.Delay(backoff);
                     attempt++;
@@ -685,8 +685,7 @@ public sealed partial class StorageService : IDisposable
 
     /// <summary>
     /// Обход фаервола: узлу сообщается адрес активного прокси командой 116 via_proxy.
-    /// Не выполняется, если прокси нет, соединение идёт через прокси или адрес узла серый
-    /// (задание 3 п.7.3, 7.4).
+    /// Не выполняется, если прокси нет, соединение идёт через прокси или адрес узла серый.
     /// </summary>
     private async Task AnnounceProxyAsync(Connection c, CancellationToken ct)
     {
@@ -704,13 +703,13 @@ public sealed partial class StorageService : IDisposable
     }
 
     /// <summary>
-    /// Ответ прокси на присланный список узлов (задания 3 п.7.4, 5 п.2): полученные узлы
+    /// Ответ прокси на присланный список узлов: полученные узлы
     /// добавляются в базу, в ответ передаются известные узлы, которых не было в списке.
     /// </summary>
     internal async Task ReplyProxyHostsAsync(Connection c, string line, string proxyLabel, CancellationToken ct)
     {
         List<string> entries = ParseHostList(line, true)
-            ?? throw new ProtocolException($"Ожидался ответ 121, получено: {Shorten(line)}");   // задание 5 п.2
+            ?? throw new ProtocolException($"Ожидался ответ 121, получено: {Shorten(line)}");
         await AddReceivedHostsAsync(entries, proxyLabel);
         // Built from every parseable entry, including rejected ones such as our own HWID, so none
         // of them is sent back.

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GARDAFEN.Tests;
 
-/// <summary>Jobs 1, 7 and 18 through Form1 and the calls it makes.</summary>
+/// <summary>The start-up component check, adding files and the log filter through Form1 and the calls it makes.</summary>
 public class Form1Tests
 {
     const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;

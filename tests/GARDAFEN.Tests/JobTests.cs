@@ -3,7 +3,7 @@ using Xunit;
 
 namespace GARDAFEN.Tests;
 
-/// <summary>Jobs 5, 6 and 22 through the calls Form1 and Program make.</summary>
+/// <summary>Storage space, the coding profile and the Explorer delete through the calls Form1 and Program make.</summary>
 public class JobTests(JobTests.Node node) : IClassFixture<JobTests.Node>
 {
     /// <summary>A clean program folder with one user, registered once: registration is slow under Mono.</summary>

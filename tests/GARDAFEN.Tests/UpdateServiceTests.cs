@@ -3,7 +3,7 @@ using static GARDAFEN.UpdateService;
 
 namespace GARDAFEN.Tests;
 
-/// <summary>Job 21 against the update-server stand-in (stubs/update-server) on 127.0.0.1:45021.</summary>
+/// <summary>The update check against the update-server stand-in (stubs/update-server) on 127.0.0.1:45021.</summary>
 public class UpdateServiceTests : IDisposable
 {
     const string Prefix = "http://127.0.0.1:45021/";
