@@ -83,7 +83,7 @@ public static class Protocol
     public static string DiscSpaceAnswer113(long hddSpaceMb, long storedMb) => $"113 disc_space:{hddSpaceMb};{storedMb}";
 
     /// <summary>Разбор 113.</summary>
-    public static (long freeMb, long storedMb)? ParseDisc113(string line) =>
+    public static (long hddSpaceMb, long storedMb)? ParseDisc113(string line) =>
         Fields(line, "113 disc_space:", 2) is { } f && Num(f[0]) is long a && Num(f[1]) is long b ? (a, b) : null;
 
     /// <summary>Ответ 121 со списком узлов; второе значение — сколько узлов поместилось в строку.</summary>
@@ -191,7 +191,7 @@ public static class Protocol
     public static string SearchResult(string name, int number) => $"251 search_result:{name};{number}";
 
     /// <summary>Имя и номер из строки результата 251; null — не такая строка.</summary>
-    public static (string name, int count)? ParseSearchResult(string line) =>
+    public static (string name, int number)? ParseSearchResult(string line) =>
         Fields(line, "251 search_result:", 2) is { } f && Int(f[1]) is int n ? (f[0], n) : null;
 
     /// <summary>Запрос 300: SHA-512 участков длиной s по смещениям positions.</summary>

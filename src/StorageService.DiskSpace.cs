@@ -38,9 +38,7 @@ public sealed partial class StorageService : IDisposable
         {
             var (ok, s) = await Db.GetSettingsAsync();
             if (!ok || s == null) return;
-            // The cast to long comes before the multiply, so a large HddSpace does not overflow
-            // int.
-            long hdd = (long)s.HddSpace * DataCodec.Mebibyte;
+            long hdd = s.HddSpace * Mebibyte;
             var ct = ShutdownToken;
             long incoming = 0, before = -1, after = -1;
             string action = "без изменений";
@@ -84,7 +82,7 @@ public sealed partial class StorageService : IDisposable
                             // A shortfall under 128 MiB is left alone only before growth starts.
                             // Once growing, the loop continues to the exact target, including the
                             // last partial step.
-                            if (!growing && cur >= 0 && target - cur < 128 * DataCodec.Mebibyte)
+                            if (!growing && cur >= 0 && target - cur < ReserveGrowThreshold)
                             {
                                 after = cur; return (false, "без изменений");
                             }
@@ -93,11 +91,11 @@ public sealed partial class StorageService : IDisposable
                             // Growth goes in steps of at most 128 MiB, one step per pass. The lock
                             // is released between passes so TryReserveIncomingAsync can claim room
                             // during a long fill.
-                            long chunk = Math.Min(target - have, 128 * DataCodec.Mebibyte);
+                            long chunk = Math.Min(target - have, ReserveGrowStep);
                             var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(ReserveFile))!);
                             // At least 128 MiB is always left free on the drive. If that limits
                             // the step, the loop stops after it and logs the missing amount.
-                            long avail = drive.AvailableFreeSpace - 128 * DataCodec.Mebibyte;
+                            long avail = drive.AvailableFreeSpace - FreeSpaceMargin;
                             bool tight = false;
                             if (avail < chunk) { chunk = Math.Max(avail, 0); tight = true; }
                             if (chunk > 0) AppendRandom(ReserveFile, chunk, ct);
@@ -105,7 +103,7 @@ public sealed partial class StorageService : IDisposable
                             // The loop repeats only when an untight step still leaves the file
                             // below target.
                             return tight
-                                ? (false, $"ограничен свободным местом на диске (не хватает {(target - after) / DataCodec.Mebibyte} МБ)")
+                                ? (false, $"ограничен свободным местом на диске (не хватает {(target - after) / Mebibyte} МБ)")
                                 : (after < target, "увеличен");
                         }
                     }, ct);

@@ -44,10 +44,10 @@ public sealed partial class StorageService : IDisposable
                     Convert.FromBase64String(autoLogin[AutoLoginPrefix.Length..]), AutoLoginEntropy(s.UserId), DataProtectionScope.CurrentUser));
                 // Payload layout is a version byte (1), a 32-byte user key, then PKCS#8. The
                 // length must exceed 33 so the PKCS#8 part is not empty.
-                if (payload.Length <= 33 || payload[0] != 1) throw new CryptographicException("повреждённый блок");
+                if (payload.Length <= 33 || payload[0] != AutoLoginVersion) throw new CryptographicException("повреждённый блок");
                 // Range slicing copies, so key and secret are separate arrays from payload and
                 // each is zeroed on its own.
-                key = payload.AsSpan(1, 32).ToArray();
+                key = payload.AsSpan(1, KeySizeBytes).ToArray();
                 secret = payload.AsSpan(33).ToArray();
                 SetSession(s.Login, s.UserId, key, s.OpenKey, secret);
                 // SetSession now owns this array, so it must not be zeroed in finally. If
@@ -106,18 +106,15 @@ public sealed partial class StorageService : IDisposable
             // The block stores the private key itself, so auto sign-in works without the password.
             var pkcs8 = _signKey.ExportPkcs8PrivateKey();
             payload = new byte[33 + pkcs8.Length];
-            payload[0] = 1;
+            payload[0] = AutoLoginVersion;
             _userKey.CopyTo(payload, 1);
             pkcs8.CopyTo(payload, 33);
             // Once copied into payload, the exported array is no longer needed and is zeroed at
             // once.
             CryptographicOperations.ZeroMemory(pkcs8);
-            // plain is the same array as payload, so the finally block also clears what was
-            // protected.
-            var plain = payload;
             // The entropy must match the one used in TryAutoLoginAsync, and UserId must not
             // change, or the stored block becomes unreadable.
-            var blob = AutoLoginPrefix + Convert.ToBase64String(ProtectedData.Protect(plain, AutoLoginEntropy(UserId), DataProtectionScope.CurrentUser));
+            var blob = AutoLoginPrefix + Convert.ToBase64String(ProtectedData.Protect(payload, AutoLoginEntropy(UserId), DataProtectionScope.CurrentUser));
             if (!await Db.SetAutoLoginAsync(blob)) return "Не удалось сохранить автовход в БД (см. журнал).";
 
             AutoLoginEnabled = true;
@@ -255,7 +252,7 @@ public sealed partial class StorageService : IDisposable
     /// <summary>Хранимое представление пароля (n1.4.4): <c>pbkdf2-sha256$600000$salt$hash</c>.</summary>
     private static string PasswordHash(string password)
     {
-        var salt = RandomNumberGenerator.GetBytes(16);
+        var salt = RandomNumberGenerator.GetBytes(KdfSaltSize);
         // The iteration count is stored in the string, so VerifyPassword still accepts old hashes
         // after Pbkdf2Iterations changes, within its bounds.
         return $"{PasswordHashPrefix}{Pbkdf2Iterations}${Convert.ToBase64String(salt)}${Convert.ToBase64String(Pbkdf2(password, salt, Pbkdf2Iterations, 32))}";
@@ -267,8 +264,8 @@ public sealed partial class StorageService : IDisposable
         var p = stored.Split('$');
         // NumberStyles.None rejects signs and spaces. The iteration bounds cap the work that a
         // crafted stored value can force.
-        if (p.Length != 4 || p[0] + "$" != PasswordHashPrefix || !int.TryParse(p[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int n)
-            || n is < 100000 or > MaxContainerIterations) return false;
+        if (p.Length != 4 || p[0] + "$" != PasswordHashPrefix || !int.TryParse(p[1], NumberStyles.None, CultureInfo.InvariantCulture, out int n)
+            || n is < MinContainerIterations or > MaxContainerIterations) return false;
         try
         {
             var salt = Convert.FromBase64String(p[2]);
@@ -302,7 +299,7 @@ public sealed partial class StorageService : IDisposable
     /// <summary>
     /// Пользовательский ключ AES-GCM: PBKDF2-SHA-256(пароль, <c>"GARDAFEN-key|" + login + salt</c>), 32 байта.
     /// </summary>
-    private static byte[] DeriveKey(string login, string password, byte[] userSalt) => Pbkdf2(password, KdfSalt("GARDAFEN-key|", login, userSalt), Pbkdf2Iterations, 32);
+    private static byte[] DeriveKey(string login, string password, byte[] userSalt) => Pbkdf2(password, KdfSalt("GARDAFEN-key|", login, userSalt), Pbkdf2Iterations, KeySizeBytes);
 
     /// <summary>Секретный блок профиля (<b>profile.secretkey</b>): байты base64 после префикса <c>"enc1:"</c>; другое — null.</summary>
     private static byte[]? DecodeSecretKey(string value)
@@ -328,28 +325,28 @@ public sealed partial class StorageService : IDisposable
         BinaryPrimitives.WriteUInt16BigEndian(plain, (ushort)userSalt.Length);
         userSalt.CopyTo(plain, 2);
         pkcs8.CopyTo(plain, 2 + userSalt.Length);
-        var blob = new byte[KcHeaderSize + plain.Length + 16];
+        var blob = new byte[KcHeaderSize + plain.Length + TagSize];
         var span = blob.AsSpan();
         KeyContainerMagic.CopyTo(span);
         // The version byte sits right after the magic. OpenKeyContainer accepts only version 2.
-        span[KeyContainerMagic.Length] = 2;
+        span[KeyContainerMagic.Length] = KeyContainerVersion;
         // Iterations are stored big-endian at offset 8, so opening uses the count the container
         // was sealed with.
-        BinaryPrimitives.WriteInt32BigEndian(span[8..], Pbkdf2Iterations);
-        RandomNumberGenerator.Fill(span.Slice(12, 16));    // соль контейнера
-        RandomNumberGenerator.Fill(span.Slice(KcNonceOffset, 12)); // nonce
+        BinaryPrimitives.WriteInt32BigEndian(span[KcIterOffset..], Pbkdf2Iterations);
+        RandomNumberGenerator.Fill(span.Slice(KcSaltOffset, KdfSaltSize));    // соль контейнера
+        RandomNumberGenerator.Fill(span.Slice(KcNonceOffset, NonceSize)); // nonce
         // user_id must be exactly 32 ASCII bytes, which is the hex form of a 16-byte id. A shorter
         // value is rejected here.
-        if (Encoding.ASCII.GetBytes(userId, span.Slice(KcUserIdOffset, 32)) != 32) throw new ArgumentException("Некорректный user_id", nameof(userId));
+        if (Encoding.ASCII.GetBytes(userId, span.Slice(KcUserIdOffset, UserIdLength)) != UserIdLength) throw new ArgumentException("Некорректный user_id", nameof(userId));
         // The KEK depends on login and password joined by a newline, plus the per-container random
         // salt at offset 12.
-        var kek = Pbkdf2(login + "\n" + password, span.Slice(12, 16), Pbkdf2Iterations, 32);
+        var kek = Pbkdf2(login + "\n" + password, span.Slice(KcSaltOffset, KdfSaltSize), Pbkdf2Iterations, KeySizeBytes);
         try
         {
-            using var gcm = new AesGcm(kek, 16);
+            using var gcm = new AesGcm(kek, TagSize);
             // The whole header is associated data, so changing its iterations, salt, nonce or
             // user_id makes decryption fail.
-            gcm.Encrypt(span.Slice(KcNonceOffset, 12), plain, span.Slice(KcHeaderSize, plain.Length), span.Slice(span.Length - 16), span[..KcHeaderSize]);
+            gcm.Encrypt(span.Slice(KcNonceOffset, NonceSize), plain, span.Slice(KcHeaderSize, plain.Length), span.Slice(span.Length - TagSize), span[..KcHeaderSize]);
         }
         finally
         {
@@ -366,22 +363,22 @@ public sealed partial class StorageService : IDisposable
     private static (string? UserId, byte[]? Pkcs8, byte[]? UserSalt) OpenKeyContainer(string login, string password, byte[] c)
     {
         // The size cap and the magic and version checks run before any PBKDF2 work.
-        if (c.Length <= KcHeaderSize + 16 || c.Length > 65536
-            || !c.AsSpan(0, KeyContainerMagic.Length).SequenceEqual(KeyContainerMagic) || c[KeyContainerMagic.Length] != 2)
+        if (c.Length <= KcHeaderSize + TagSize || c.Length > MaxKeyContainerBytes
+            || !c.AsSpan(0, KeyContainerMagic.Length).SequenceEqual(KeyContainerMagic) || c[KeyContainerMagic.Length] != KeyContainerVersion)
             return (null, null, null);
-        int iterations = BinaryPrimitives.ReadInt32BigEndian(c.AsSpan(8));
-        string userId = Encoding.ASCII.GetString(c, KcUserIdOffset, 32);
+        int iterations = BinaryPrimitives.ReadInt32BigEndian(c.AsSpan(KcIterOffset));
+        string userId = Encoding.ASCII.GetString(c, KcUserIdOffset, UserIdLength);
         // Iterations are bounded because they come from the file, and a huge value would stall the
         // KDF.
-        if (iterations is < 100000 or > MaxContainerIterations || !IsUserId(userId)) return (null, null, null);
-        var kek = Pbkdf2(login + "\n" + password, c.AsSpan(12, 16), iterations, 32);
-        var plain = new byte[c.Length - KcHeaderSize - 16];
+        if (iterations is < MinContainerIterations or > MaxContainerIterations || !IsUserId(userId)) return (null, null, null);
+        var kek = Pbkdf2(login + "\n" + password, c.AsSpan(KcSaltOffset, KdfSaltSize), iterations, KeySizeBytes);
+        var plain = new byte[c.Length - KcHeaderSize - TagSize];
         try
         {
-            using var gcm = new AesGcm(kek, 16);
+            using var gcm = new AesGcm(kek, TagSize);
             // A wrong password or tampered bytes raise AuthenticationTagMismatchException, a
             // CryptographicException, which the catch below handles.
-            gcm.Decrypt(c.AsSpan(KcNonceOffset, 12), c.AsSpan(KcHeaderSize, plain.Length), c.AsSpan(c.Length - 16), plain, c.AsSpan(0, KcHeaderSize));
+            gcm.Decrypt(c.AsSpan(KcNonceOffset, NonceSize), c.AsSpan(KcHeaderSize, plain.Length), c.AsSpan(c.Length - TagSize), plain, c.AsSpan(0, KcHeaderSize));
             // -1 marks plaintext too short to hold the length field and fails the range check
             // below.
             int userSaltLength = plain.Length < 2 ? -1 : BinaryPrimitives.ReadUInt16BigEndian(plain);

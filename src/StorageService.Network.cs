@@ -29,9 +29,8 @@ public sealed partial class StorageService : IDisposable
         c.RequestSigner = line => { var data = Encoding.UTF8.GetBytes(line); lock (rsa) return Protocol.WithSignature(line, rsa.SignData(data, SignHash, SignPadding)); };
         await c.WriteLineAsync(Protocol.Hello(false, Hwid!, _openKey!), ct);
         var answer = await ReadResponseAsync(c, ct);
-        var hello = Protocol.ParseHello(answer, fromServer: true)
+        var (protoVersion, peerHwid, peerKey) = Protocol.ParseHello(answer, fromServer: true)
                     ?? throw new Protocol.ProtocolException("Ожидался ответ 101, получено: " + Protocol.Shorten(answer));
-        var (protoVersion, peerHwid, peerKey) = hello;
         // A peer reporting this node's own HWID means the address leads back to this node.
         if (peerHwid == Hwid)
             throw new Protocol.ProtocolException("по адресу " + c.RemoteIp + " отвечает этот же узел (собственный HWID)");
@@ -189,10 +188,9 @@ public sealed partial class StorageService : IDisposable
         var (_, st) = await Db.GetSettingsAsync();
         // Занятое место — целое число мегабайт с округлением вверх.
         var storedBytes = await Db.GetStoredBytesAsync() ?? 0;
-        const long MiB = 1024L * 1024L;
         // Rounds up to whole mebibytes. For example, 0 bytes give 0, 1 byte gives 1, and 1048577
         // bytes give 2.
-        return (st?.HddSpace ?? 0, (storedBytes + MiB - 1) / MiB);
+        return (st?.HddSpace ?? 0, (storedBytes + Mebibyte - 1) / Mebibyte);
     }
 
     // =================================================================
@@ -353,15 +351,15 @@ public sealed partial class StorageService : IDisposable
                     await c.WriteLineAsync("500;bad_format", ct);
                     return true;
                 }
-                _log("Узел " + ip + ": hdd_space = " + ds.Value.freeMb + " МБ, stored = " + ds.Value.storedMb + " МБ");
-                await Db.SetHddSpaceRemoteAsync(peer!, ds.Value.freeMb);
+                _log("Узел " + ip + ": hdd_space = " + ds.Value.hddSpaceMb + " МБ, stored = " + ds.Value.storedMb + " МБ");
+                await Db.SetHddSpaceRemoteAsync(peer!, ds.Value.hddSpaceMb);
                 break;
             }
             case "120":                                   // обмен узлами
             case "129":                                   // обмен при пустой topo на собеседнике
             {
-                bool emptleTopo = line == "129 what_hosts_do_you_know";
-                if (line != "120 what_hosts_do_you_know" && !emptleTopo)
+                bool emptyTopo = line == "129 what_hosts_do_you_know";
+                if (line != "120 what_hosts_do_you_know" && !emptyTopo)
                 {
                     await c.WriteLineAsync("500;bad_format", ct);
                     return true;
@@ -377,7 +375,7 @@ public sealed partial class StorageService : IDisposable
                     return true;
                 }
 
-                var hosts = await Db.GetKnownHostsAsync(emptleTopo);
+                var hosts = await Db.GetKnownHostsAsync(emptyTopo);
                 if (hosts == null)
                 {
                     await c.WriteLineAsync("500;node_not_ready", ct);
@@ -474,8 +472,8 @@ public sealed partial class StorageService : IDisposable
 
         FragmentMagic.CopyTo(span);
         // Format version 2 is the only one ReadFragmentMeta accepts.
-        span[4] = 2;
-        Encoding.ASCII.GetBytes(UserId!, span.Slice(5, 32));
+        span[4] = FragmentFormatVersion;
+        Encoding.ASCII.GetBytes(UserId!, span.Slice(5, UserIdLength));
         // The fixed part is laid out as magic 0–3, version 4, user id 5–36, total 37–40 and number
         // 41–44.
         BinaryPrimitives.WriteInt32BigEndian(span.Slice(37, 4), total);
@@ -491,10 +489,10 @@ public sealed partial class StorageService : IDisposable
         // here, which matches how ComputeFragmentHash treats it.
         hashOffset = pos + RsHashOffsetInExt;
         RsExtMagic.CopyTo(span.Slice(pos));
-        BinaryPrimitives.WriteUInt16BigEndian(span.Slice(pos + 4, 2), (ushort)RsExtBodySize);
+        BinaryPrimitives.WriteUInt16BigEndian(span.Slice(pos + 4, 2), RsExtBodySize);
         var rb = span.Slice(pos + 6, RsExtBodySize);
         // Extension version 1 is the only one ReadRsExt accepts.
-        rb[0] = 1;
+        rb[0] = RsExtVersion;
         // The byte casts keep only the low 8 bits. ReadRsExt checks n and k against the profile.
         rb[1] = (byte)rs.ProfileId;
         rb[2] = (byte)rs.N;
@@ -516,7 +514,7 @@ public sealed partial class StorageService : IDisposable
     {
         if (h.Length < pos + RsExtSize || !h.Slice(pos, 4).SequenceEqual(RsExtMagic) ||
             BinaryPrimitives.ReadUInt16BigEndian(h.Slice(pos + 4, 2)) != RsExtBodySize ||
-            h[pos + 6] != 1) return null;
+            h[pos + 6] != RsExtVersion) return null;
         var rb = h.Slice(pos + 6, RsExtBodySize);
         var profile = FindRsProfile(rb[1]);
         int n = rb[2], k = rb[3], idx = BinaryPrimitives.ReadInt32BigEndian(rb.Slice(4));
@@ -575,8 +573,8 @@ public sealed partial class StorageService : IDisposable
     public static FragmentMeta? ReadFragmentMeta(ReadOnlySpan<byte> header)
     {
         if (header.Length < FixedMetaSize || !header.Slice(0, 4).SequenceEqual(FragmentMagic)) return null;
-        if (header[4] != 2) return null;
-        string userId = Encoding.ASCII.GetString(header.Slice(5, 32));
+        if (header[4] != FragmentFormatVersion) return null;
+        string userId = Encoding.ASCII.GetString(header.Slice(5, UserIdLength));
         if (!IsUserId(userId)) return null;
         int total = BinaryPrimitives.ReadInt32BigEndian(header.Slice(37, 4));
         int number = BinaryPrimitives.ReadInt32BigEndian(header.Slice(41, 4));

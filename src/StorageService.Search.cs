@@ -16,7 +16,7 @@ namespace GARDAFEN;
 /// восстановление исходных файлов.</summary>
 public sealed partial class StorageService : IDisposable
 {
-    /// <summary>Повторение удаляющих запросов из queries.cache, если файл не переписывался дольше
+    /// <summary>Повторение удаляющих запросов из файла кеша запросов, если файл не переписывался дольше
     /// QueryRetryInterval. Проходит по всем записям файла; записи других пользователей сохраняются.</summary>
     private async Task RetryQueryCacheFileAsync(string path, DateTime? created)
     {
@@ -26,7 +26,7 @@ public sealed partial class StorageService : IDisposable
         // The lock covers only the checks and the read. It is released before the network requests
         // and taken again for the rewrite, so it is never held while nodes are contacted.
         await _queryCacheLock.WaitAsync();
-        List<(string hwid, string src, string user, string tool)> records;
+        List<(string hwid, string line, string userId, string fragName)> records;
         try
         {
             if (!File.Exists(path)) return;
@@ -69,15 +69,15 @@ public sealed partial class StorageService : IDisposable
 
         // User comparison is case-insensitive. Records of other users go back into the file
         // unchanged.
-        var own = records.Where(r => string.Equals(r.user, UserId, StringComparison.OrdinalIgnoreCase)).ToList();
-        var keep = records.Where(r => !string.Equals(r.user, UserId, StringComparison.OrdinalIgnoreCase)).ToList();
+        var own = records.Where(r => string.Equals(r.userId, UserId, StringComparison.OrdinalIgnoreCase)).ToList();
+        var keep = records.Where(r => !string.Equals(r.userId, UserId, StringComparison.OrdinalIgnoreCase)).ToList();
         _log($"▶ Повтор запросов на удаление из {name}: {own.Count}");
 
         // Адреса узлов берутся из таблицы topo заново.
         var nodes = await Db.GetTopoNodesAsync();
         var topoOf = (nodes ?? new()).Where(n => n.Hwid != null).ToDictionary(n => n.Hwid!);
         var byNode = own.GroupBy(r => r.hwid)
-                        .Select(g => (hwid: g.Key, names: g.Select(r => (tool: r.tool, src: r.src)).ToList()))
+                        .Select(g => (hwid: g.Key, commands: g.Select(r => (r.fragName, r.line)).ToList()))
                         .ToList();
         // At most 4 nodes are contacted at once, and each node gets all of its own records in one
         // call.
@@ -85,13 +85,13 @@ public sealed partial class StorageService : IDisposable
         {
             // For a node missing from topo, an empty address and a null fallback are passed on.
             topoOf.TryGetValue(node.hwid, out var nd);
-            var (failed, _) = await DeleteOnNodeAsync(node.hwid, nd?.Ip ?? "", node.names, nd?.Fallback);
+            var (failed, _) = await DeleteOnNodeAsync(node.hwid, nd?.Ip ?? "", node.commands, nd?.Fallback);
             return (node.hwid, failed);
         });
 
-        // Неподтверждённые запросы остаются в queries.cache и повторяются позже.
-        var failedSet = results.SelectMany(r => r.failed.Select(f => (r.hwid, f.Item2))).ToHashSet();
-        var stillFailed = own.Where(r => failedSet.Contains((r.hwid, r.src))).ToList();
+        // Неподтверждённые запросы остаются в файле кеша запросов и повторяются позже.
+        var failedSet = results.SelectMany(r => r.failed.Select(f => (r.hwid, f.Line))).ToHashSet();
+        var stillFailed = own.Where(r => failedSet.Contains((r.hwid, r.line))).ToList();
         keep.AddRange(stillFailed);
         _log($"Повтор запросов на удаление из {name}: подтверждено {own.Count - stillFailed.Count} из {own.Count}");
 
@@ -105,10 +105,10 @@ public sealed partial class StorageService : IDisposable
             else
             {
                 // Writing to a side file and then moving it over the original means an interrupted
-                // write leaves the previous queries.cache in place.
+                // write leaves the previous query cache file in place.
                 var temp = path + ".new";
                 await File.WriteAllTextAsync(
-                    temp, string.Concat(keep.Select(r => Protocol.QueryCacheRecord(r.hwid, r.src) + "\r\n")),
+                    temp, string.Concat(keep.Select(r => Protocol.QueryCacheRecord(r.hwid, r.line) + "\r\n")),
                     new UTF8Encoding(false));
                 File.Move(temp, path, true);
             }
@@ -208,7 +208,7 @@ public sealed partial class StorageService : IDisposable
             if (nodes.Count == 0) { _log("Таблица topo пуста — искать негде"); return; }
 
             // Опрос нескольких узлов одновременно.
-            var found = await RunParallelAsync(nodes, 8, SearchOnNodeAsync);
+            var found = await RunParallelAsync(nodes, SearchParallelism, SearchOnNodeAsync);
 
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var added = 0;
@@ -217,13 +217,13 @@ public sealed partial class StorageService : IDisposable
                 // A null HWID means the session never reported a peer. Nodes with no results are
                 // not marked as saving anything.
                 if (hwid == null || items.Count == 0) continue;
-                foreach (var (name, count) in items)
+                foreach (var (name, number) in items)
                 {
                     names.Add(name);
                     // The null-forgiving access holds because SearchOnNodeAsync keeps only names
                     // that ParseFragmentName accepted and whose user and number match the
                     // response.
-                    if (await Db.AddSavedDataAsync(hwid, name, count, null, ParseFragmentName(name)!.Value.Source, recoverable: true)) added++;
+                    if (await Db.AddSavedDataAsync(hwid, name, number, null, ParseFragmentName(name)!.Value.Source, recoverable: true)) added++;
                 }
                 await Db.SetSavingSomethingAsync(hwid, true);
             }
@@ -236,9 +236,9 @@ public sealed partial class StorageService : IDisposable
 
     /// Опрос одного узла в одной сессии: возвращает HWID узла (даже при пустом ответе) и найденные
     /// файлы-фрагменты. Ответ 253 и «файлы не найдены» только записываются в журнал.
-    private async Task<(string? hwid, List<(string name, int count)> items)> SearchOnNodeAsync(Database.TopoNode node)
+    private async Task<(string? hwid, List<(string name, int number)> items)> SearchOnNodeAsync(Database.TopoNode node)
     {
-        var items = new List<(string name, int count)>();
+        var items = new List<(string name, int number)>();
         string? hwid = null;
         await RunSessionAsync(node.Ip, "поиск файлов-фрагментов", async (c, ct) =>
         {
@@ -264,14 +264,14 @@ public sealed partial class StorageService : IDisposable
 
                 var parsed = Protocol.ParseSearchResult(line);
                 if (parsed is null) throw new Protocol.ProtocolException($"Ожидался ответ 251, получено: {Protocol.Shorten(line)}");
-                (string name, int count) item = parsed.Value;
+                (string name, int number) item = parsed.Value;
                 // Результат поиска — данные удалённого узла, их проверяют до попадания в БД (и до сборки
                 // путей локально): имя берётся только формата фрагмента этого пользователя с номером,
                 // совпадающим с номером в ответе.
                 var p = ParseFragmentName(item.name);
-                if (!IsSafeFileName(item.name) || p == null || p.Value.Owner != UserId || p.Value.No != item.count)
+                if (!IsSafeFileName(item.name) || p == null || p.Value.Owner != UserId || p.Value.No != item.number)
                     _log($"Узел {ip}: некорректный результат поиска отброшен: {Protocol.Shorten(line)}");
-                else if (items.Count < 100_000) items.Add(item);
+                else if (items.Count < MaxSearchResults) items.Add(item);
             }
             _log($"Узел {ip}: найдено файлов-фрагментов {items.Count}");
         }, connectAttempts: 1, expectedHwid: node.Hwid, fallbackIp: node.Fallback);

@@ -103,7 +103,7 @@ public sealed partial class StorageService : IDisposable
     private const long ReserveGrowThreshold = 134217728;
     private const long ReserveGrowStep = 134217728;
     private const long FreeSpaceMargin = 134217728;
-    private static class DataCodec { public const long Mebibyte = 1024 * 1024; }
+    private const long Mebibyte = 1024 * 1024;
     private long _pendingIncomingBytes;
     private int _reserveRunning;
     public const string PartialExtension = ".part";
@@ -229,7 +229,7 @@ public sealed partial class StorageService : IDisposable
         try
         {
             DriveInfo drive = new(Path.GetPathRoot(Path.GetFullPath(AppContext.BaseDirectory))!);
-            long freeMb = drive.AvailableFreeSpace / (1024 * 1024);
+            long freeMb = drive.AvailableFreeSpace / Mebibyte;
             if (freeMb >= HddSpaceStepMb)
                 Info($"свободно на диске {drive.Name}: {freeMb} МБ");
             else
@@ -243,12 +243,12 @@ public sealed partial class StorageService : IDisposable
             TcpListener probe = new(IPAddress.Any, 45001);
             probe.Start();
             probe.Stop();
-            Info($"TCP-порт {45001} свободен");
+            Info("TCP-порт 45001 свободен");
         }
         catch (SocketException ex)
         {
             Report(warnings,
-                $"TCP-порт {45001} занят (возможно, ДСХД уже запущена): {ex.Message} — " +
+                $"TCP-порт 45001 занят (возможно, ДСХД уже запущена): {ex.Message} — " +
                 $"узел не сможет принимать запросы других узлов");
         }
 
@@ -359,13 +359,13 @@ public sealed partial class StorageService : IDisposable
         try
         {
             if (!AesGcm.IsSupported) return "AES-GCM не поддерживается системой";
-            byte[] key = Rfc2898DeriveBytes.Pbkdf2("test"u8.ToArray(), "salt"u8.ToArray(), 1000, HashAlgorithmName.SHA256, 32);
+            byte[] key = Rfc2898DeriveBytes.Pbkdf2("test"u8.ToArray(), "salt"u8.ToArray(), 1000, HashAlgorithmName.SHA256, KeySizeBytes);
             SHA512.HashData("test"u8.ToArray());
             byte[] plain = "ДСХД"u8.ToArray();
-            byte[] nonce = new byte[12];
-            byte[] tag = new byte[16];
+            byte[] nonce = new byte[NonceSize];
+            byte[] tag = new byte[TagSize];
             byte[] cipher = new byte[plain.Length], back = new byte[plain.Length];
-            using (AesGcm gcm = new(key, 16))
+            using (AesGcm gcm = new(key, TagSize))
             {
                 gcm.Encrypt(nonce, plain, cipher, tag);
                 gcm.Decrypt(nonce, cipher, tag, back);
@@ -381,7 +381,7 @@ public sealed partial class StorageService : IDisposable
     {
         using HttpClient http = new(new SocketsHttpHandler { AllowAutoRedirect = false });
         http.Timeout = InternetProbeTimeout;
-        string? reachable = (await Task.WhenAll(InternetProbeSites.Select(async url =>
+        return (await Task.WhenAll(InternetProbeSites.Select(async url =>
         {
             try
             {
@@ -396,13 +396,12 @@ public sealed partial class StorageService : IDisposable
                 return null;
             }
         }))).FirstOrDefault(r => r != null);
-        return reachable;
     }
 
     /// <summary>Первый запуск: сохранить пользователя — хеш пароля, id пользователя и ключ электронной подписи
     /// RSA (новый или из резервной копии) в контейнере, защищённом паролем (ключ из логина, пароля и соли),
     /// в строку settings. Закрытый ключ не пишется никуда открытым текстом.</summary>
-    /// <returns>null — успех; иначе текст ошибки для MsgGreen</returns>
+    /// <returns>null — успех; иначе текст ошибки для окна входа</returns>
     public async Task<string?> RegisterAsync(string login, string password, long hddSpaceMb, string? keyBackupPath = null)
     {
         _log(keyBackupPath == null
@@ -462,7 +461,7 @@ public sealed partial class StorageService : IDisposable
 
     /// <summary>Вход: чтение строки settings, сравнение логина и проверка пароля по сохранённому хешу, затем
     /// расшифровка контейнера закрытого ключа (ключ из логина, пароля и соли) и открытие сессии.</summary>
-    /// <returns>null — успех; иначе текст ошибки для MsgGreen</returns>
+    /// <returns>null — успех; иначе текст ошибки для окна входа</returns>
     public async Task<string?> LoginAsync(string login, string password)
     {
         _log("▶ Вход в ПО: проверка логина и хэша пароля");
@@ -501,8 +500,8 @@ public sealed partial class StorageService : IDisposable
             }
             finally { CryptographicOperations.ZeroMemory(secret); }
             KeyBackupNeeded = !s.KeyBackedUp;
-            (bool alOk, string? alName) = await Db.GetAutoLoginAsync();
-            AutoLoginEnabled = !string.IsNullOrEmpty(alName);
+            var (_, autoLogin) = await Db.GetAutoLoginAsync();
+            AutoLoginEnabled = !string.IsNullOrEmpty(autoLogin);
             _log("Пользователь «" + login + "» вошёл в систему, ID пользователя: " + s.UserId);
             if (KeyBackupNeeded) _log("ПРЕДУПРЕЖДЕНИЕ: резервная копия ключа электронной подписи не сохранена");
             return null;
