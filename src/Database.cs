@@ -11,7 +11,7 @@ public sealed class Database
     public sealed record TopoNode(string Key, string? Hwid, string Ip, string? Fallback, double Rs1, long MonthlyUptime, bool SavingSomething, long HddSpaceRemote);
 
     /// <summary>Файл-фрагмент, размещённый на узле (saved_data), с адресами узла из topo; Ip = "" — узла нет в topo.</summary>
-    public sealed record SavedFragment(long No, string Node, string FragName, long FragNum, string IshodFileName, long Cs, string Ip, string? Fallback);
+    public sealed record SavedFragment(long No, string Node, string FragName, long FragNum, string IshodFileName, long Filesize, string Ip, string? Fallback);
 
     /// <summary>Строка settings: данные пользователя.</summary>
     public sealed record Settings(long HddSpace, string Login, string PasswordHash, string UserId, string Salt, string OpenKey, string SecretKey, bool KeyBackedUp);

@@ -324,7 +324,7 @@ public partial class Form1 : Form
     }
 
     private async Task<bool> IsAutoLoginSavedAsync()
-        => !string.IsNullOrEmpty((await _service.Db.GetAutoLoginAsync()).Item2);
+        => !string.IsNullOrEmpty((await _service.Db.GetAutoLoginAsync()).Value);
 
     private async Task<(UpdateService.Decision Decision, UpdateService.Manifest? Manifest)> CheckManifestAsync()
     {

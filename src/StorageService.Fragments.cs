@@ -30,7 +30,7 @@ public sealed partial class StorageService : IDisposable
     //   <uid> — 32 шестнадцатеричных символа, <номер> — после последнего '_', <vvvvv> — тег версии:
     //   ровно 5 символов [a-z0-9], хотя бы одна буква и одна цифра; один и тот же у всех
     //   фрагментов одного входного файла.
-    public static bool IsUserId(string s) => s.Length == 32 && s.All(Uri.IsHexDigit);
+    public static bool IsUserId(string s) => s.Length == UserIdLength && s.All(Uri.IsHexDigit);
 
     /// <summary>
     /// The number comes last so that ParseFragmentName can split it off at the last '_'.
@@ -45,21 +45,21 @@ public sealed partial class StorageService : IDisposable
         do
         {
             // Rejection sampling: draw again until the tag has both a letter and a digit.
-            tag = RandomNumberGenerator.GetString(VersionTagAlphabet, 5);
+            tag = RandomNumberGenerator.GetString(VersionTagAlphabet, VersionTagLength);
         } while (!IsVersionTag(tag));
         return tag;
     }
 
     private static bool IsVersionTag(ReadOnlySpan<char> s) =>
-        s.Length == 5 && !s.ContainsAnyExcept(VersionTagAlphabet.AsSpan())
+        s.Length == VersionTagLength && !s.ContainsAnyExcept(VersionTagAlphabet.AsSpan())
             && s.IndexOfAnyInRange('a', 'z') >= 0 && s.IndexOfAnyInRange('0', '9') >= 0;
 
     /// <summary>Разбор имени файла-фрагмента: 32-с + '_' + имя +
     /// '_' + тег + '_' + номер. Тег — всегда 5-симв. суффикс перед последним '_'.</summary>
     public static (string Owner, string Source, int No, string Version)? ParseFragmentName(string name)
     {
-        if (name.Length < 35 || name[32] != '_') return null;
-        string uid = name[..32];
+        if (name.Length < 35 || name[UserIdLength] != '_') return null;
+        string uid = name[..UserIdLength];
         int i = name.LastIndexOf('_');
         if (!IsUserId(uid) || i <= 33) return null;
         // NumberStyles.None rejects signs and whitespace, and number < 1 rejects 0 because
@@ -70,7 +70,7 @@ public sealed partial class StorageService : IDisposable
         // "report_v1_ab1c9", tagLen is 10, the source name is "report_v1" and the tag is "ab1c9".
         // The tag has a fixed length and the number follows the last '_', so source names may
         // contain '_'.
-        int tagLen = middle.Length - 5;
+        int tagLen = middle.Length - VersionTagLength;
         // tagLen >= 2 keeps at least one character of source name plus the '_' before the tag.
         return tagLen >= 2 && middle[tagLen - 1] == '_' && IsVersionTag(middle.AsSpan(tagLen))
             ? (uid, middle[..(tagLen - 1)], number, middle[tagLen..])
@@ -83,7 +83,7 @@ public sealed partial class StorageService : IDisposable
         if (name.Contains(';')) return "имя содержит «;»";
         // The name is built with the longest possible number (int.MaxValue, 10 digits) and a
         // full-length tag, so any real fragment name is no longer than this one.
-        if (FragmentName(UserId, name, int.MaxValue, new string('a', 5)).Length > 255)
+        if (FragmentName(UserId, name, int.MaxValue, new string('a', VersionTagLength)).Length > 255)
             return "имя слишком длинное";
         return null;
     }
@@ -141,33 +141,32 @@ public sealed partial class StorageService : IDisposable
     /// Возвращает SHA-512 исходного содержимого и его размер.</summary>
     private (byte[] Hash, long Size) EncryptSourceFile(string source, string target, CancellationToken ct)
     {
-        const int chunk = 1024 * 1024, tagSize = 16, nonceSize = 12;
         byte[] key = _userKey ?? throw new InvalidOperationException("Ключ шифрования пользователя не загружен");
         using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
         // CreateNew fails if the target already exists.
         using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA512);
-        using var aes = new AesGcm(key, tagSize);
+        using var aes = new AesGcm(key, TagSize);
 
         long size = input.Length;
         // An empty file still produces one chunk that holds only a tag, so the flagged last chunk
-        // is always present. DecryptSourceFile relies on this when it requires at least tagSize
+        // is always present. DecryptSourceFile relies on this when it requires at least TagSize
         // bytes of payload.
-        long chunks = Math.Max(1L, (size + chunk - 1) / chunk);
-        byte[] baseNonce = RandomNumberGenerator.GetBytes(nonceSize);
+        long chunks = Math.Max(1L, (size + EncChunk - 1) / EncChunk);
+        byte[] baseNonce = RandomNumberGenerator.GetBytes(NonceSize);
         output.Write(EncFileMagic);
-        output.WriteByte(1);
+        output.WriteByte(EncFileVersion);
         output.Write(baseNonce);
 
-        byte[] plain = new byte[chunk];
-        byte[] cipher = new byte[chunk];
-        byte[] tag = new byte[tagSize];
-        byte[] nonce = new byte[nonceSize];
+        byte[] plain = new byte[EncChunk];
+        byte[] cipher = new byte[EncChunk];
+        byte[] tag = new byte[TagSize];
+        byte[] nonce = new byte[NonceSize];
         byte[] aad = new byte[9];
         for (long n = 0; n < chunks; n++)
         {
             ct.ThrowIfCancellationRequested();
-            int len = (int)Math.Min(chunk, size - n * chunk);
+            int len = (int)Math.Min(EncChunk, size - n * EncChunk);
             input.ReadExactly(plain, 0, len);
             hash.AppendData(plain, 0, len);
             ChunkNonceAad(baseNonce, n, n == chunks - 1, nonce, aad);
@@ -185,41 +184,40 @@ public sealed partial class StorageService : IDisposable
     /// <summary>Расшифровка файла, собранного из фрагментов. Возвращает SHA-512 расшифрованного содержимого.</summary>
     private byte[] DecryptSourceFile(string source, string target, CancellationToken ct)
     {
-        const int chunk = 1024 * 1024, tagSize = 16, nonceSize = 12;
         byte[] key = _userKey ?? throw new InvalidOperationException("Ключ шифрования пользователя не загружен");
         using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
         using var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA512);
-        using var aes = new AesGcm(key, tagSize);
+        using var aes = new AesGcm(key, TagSize);
 
         long payload = input.Length - EncHeaderSize;
         byte[] header = new byte[EncHeaderSize];
-        if (payload < tagSize)
+        if (payload < TagSize)
             throw new CryptographicException("Зашифрованный файл короче заголовка");
         input.ReadExactly(header);
-        if (!header.AsSpan(0, 4).SequenceEqual(EncFileMagic) || header[4] != 1)
+        if (!header.AsSpan(0, 4).SequenceEqual(EncFileMagic) || header[4] != EncFileVersion)
             throw new CryptographicException("Неизвестный формат зашифрованного файла");
         byte[] baseNonce = header.AsSpan(5).ToArray();
 
-        // Each stored chunk takes chunk + tagSize bytes, so this is a ceiling division. With a
+        // Each stored chunk takes EncChunk + TagSize bytes, so this is a ceiling division. With a
         // payload of (1 MiB + 16) + 116 there are 2 chunks and lastLen is 100. A payload of
         // exactly 16 gives one empty chunk.
-        long chunks = (payload + chunk + tagSize - 1) / (chunk + tagSize);
-        long lastLen = payload - (chunks - 1) * (chunk + tagSize) - tagSize;
+        long chunks = (payload + EncChunk + TagSize - 1) / (EncChunk + TagSize);
+        long lastLen = payload - (chunks - 1) * (EncChunk + TagSize) - TagSize;
         // A negative value means the final stored piece is shorter than a tag. For example, a
         // payload of (1 MiB + 16) + 10 gives lastLen = -6.
         if (lastLen < 0)
             throw new CryptographicException("Некорректный размер зашифрованного файла");
 
-        byte[] plain = new byte[chunk];
-        byte[] cipher = new byte[chunk];
-        byte[] tag = new byte[tagSize];
-        byte[] nonce = new byte[nonceSize];
+        byte[] plain = new byte[EncChunk];
+        byte[] cipher = new byte[EncChunk];
+        byte[] tag = new byte[TagSize];
+        byte[] nonce = new byte[NonceSize];
         byte[] aad = new byte[9];
         for (long n = 0; n < chunks; n++)
         {
             ct.ThrowIfCancellationRequested();
-            int len = n == chunks - 1 ? (int)lastLen : chunk;
+            int len = n == chunks - 1 ? (int)lastLen : EncChunk;
             input.ReadExactly(cipher, 0, len);
             input.ReadExactly(tag);
             ChunkNonceAad(baseNonce, n, n == chunks - 1, nonce, aad);
@@ -256,9 +254,8 @@ public sealed partial class StorageService : IDisposable
         // profiles. With a block of 100, 250 bytes of data and k=3, the filler is 50.
         int fillerLen = p.IsCoded ? (int)(last.K * (long)RsBlockSize - last.DataLength) : 0;
 
-        const int slice = 64 * 1024;
-        var dataBuf = Enumerable.Range(0, p.K).Select(_ => new byte[slice]).ToArray();
-        var parBuf = Enumerable.Range(0, p.N - p.K).Select(_ => new byte[slice]).ToArray();
+        var dataBuf = Enumerable.Range(0, p.K).Select(_ => new byte[StripeSize]).ToArray();
+        var parBuf = Enumerable.Range(0, p.N - p.K).Select(_ => new byte[StripeSize]).ToArray();
 
         using SafeFileHandle src = File.OpenHandle(encrypted, FileMode.Open, FileAccess.Read, FileShare.Read, FileOptions.RandomAccess);
 
@@ -288,10 +285,10 @@ public sealed partial class StorageService : IDisposable
                 // equal-length shards. Uncoded ones write only the group's real data.
                 long streamLen = p.IsCoded ? RsBlockSize : g.DataLength;
                 long srcEnd = g.Offset + g.DataLength;
-                for (long j = 0; j < streamLen; j += slice)
+                for (long j = 0; j < streamLen; j += StripeSize)
                 {
                     ct.ThrowIfCancellationRequested();
-                    int len = (int)Math.Min(slice, streamLen - j);
+                    int len = (int)Math.Min(StripeSize, streamLen - j);
                     for (int i = 0; i < g.K; i++)
                     {
                         long pos = g.Offset + i * (long)RsBlockSize + j;
@@ -419,10 +416,10 @@ public sealed partial class StorageService : IDisposable
         var candidates = rated.Where(n => n.Rs1 >= median).ToList();
         var spaceLeft = new Dictionary<string, long>();               // остаток квоты узла в байтах
         // HddSpaceRemote is in MiB; the planner works in bytes.
-        foreach (var n in rated) spaceLeft[n.Key] = n.HddSpaceRemote * 1048576L;
+        foreach (var n in rated) spaceLeft[n.Key] = n.HddSpaceRemote * Mebibyte;
         var placedOn = saved.GroupBy(s => s.Node).ToDictionary(g => g.Key, g => new HashSet<string>(g.Select(s => s.FragName), StringComparer.OrdinalIgnoreCase));
         var placedAnywhere = new HashSet<string>(saved.Select(s => s.FragName), StringComparer.OrdinalIgnoreCase);
-        string GroupKey(string source, int fs) => $"{source}\n{fs}";
+        string GroupKey(string source, int groupIndex) => $"{source}\n{groupIndex}";
         var loads = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);   // ключ = файл или файл + GroupIndex → число фрагментов на узле
         // Every group but the last holds the profile's N fragments, so fragment F is in group (F - 1) / N.
         var groupSize = active.Where(f => rsOf.ContainsKey(f.Name)).GroupBy(f => f.SourceName, StringComparer.OrdinalIgnoreCase)

@@ -34,31 +34,31 @@ public sealed partial class StorageService : IDisposable
             foreach (var f in sourceFiles.Where(f => !knownSources.Contains(f.Name) && !preparedSources.Contains(f.Name)))
                 await PrepareFileAsync(f, ct);
 
-            var oldVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // Known files with cache fragments are checked for changes against them. Each manifest
-            // is collected for old-version removal.
+            var currentVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            // Known files with cache fragments are checked for changes against them. Each current
+            // version is collected for old-version removal.
             foreach (var f in sourceFiles.Where(f => knownSources.Contains(f.Name) && preparedSources.Contains(f.Name)))
             {
                 var own = localFragments.Where(fr =>
                     string.Equals(fr.SourceName, f.Name, StringComparison.OrdinalIgnoreCase)).ToList();
-                var (healthy, unchanged, manifest) = await Task.Run(() => MatchSourceVersion(f, own), ct);
+                var (healthy, unchanged, version) = await Task.Run(() => MatchSourceVersion(f, own), ct);
                 if (!healthy)
                     continue;
                 if (!unchanged)
                 {
                     _log($"Исходный файл {f.Name} изменён — подготавливается новая версия");
-                    manifest = await PrepareFileAsync(f, ct);
-                    if (manifest == null)
+                    version = await PrepareFileAsync(f, ct);
+                    if (version == null)
                         continue;
                 }
-                oldVersions[f.Name] = manifest;
+                currentVersions[f.Name] = version;
             }
             // Rescanned because preparing files added fragments to the cache.
             localFragments = await Task.Run(ScanOwnCache, ct);
 
             // Removing old versions changes both the saved records and the cache, so both are read
             // again before quota and planning use them.
-            if (await RemoveOldVersionsAsync(oldVersions, saved, localFragments))
+            if (await RemoveOldVersionsAsync(currentVersions, saved, localFragments))
             {
                 saved = await Db.GetSavedDataAsync();
                 if (saved == null)
@@ -78,20 +78,20 @@ public sealed partial class StorageService : IDisposable
             double median = Median(withRs.Select(t => t.Rs1));
             // Nodes strictly above the median are used first. If none qualify, for instance when
             // every R1 is equal, nodes at the median are accepted instead.
-            var others = withRs.Where(t => t.Rs1 > median).ToList();
-            if (others.Count == 0)
-                others = withRs.Where(t => t.Rs1 >= median).ToList();
+            var above = withRs.Where(t => t.Rs1 > median).ToList();
+            if (above.Count == 0)
+                above = withRs.Where(t => t.Rs1 >= median).ToList();
 
             if (localFragments.Count == 0)
             {
-                _log($"Размещение: медиана R1 = {median:0.#}, узлов выше медианы: {others.Count}; файлов-фрагментов в cache нет");
+                _log($"Размещение: медиана R1 = {median:0.#}, узлов выше медианы: {above.Count}; файлов-фрагментов в cache нет");
                 return;
             }
 
             var set = await Db.GetSettingsAsync();
             // Boxed so the parallel senders draw down one shared counter. Missing settings count
             // as zero space, so the value can start negative, which is why the log clamps it at 0.
-            var quotaLeft = new StrongBox<long>(RemoteQuotaBytes(set.Item2?.HddSpace ?? 0) - saved.Sum(fr => fr.Cs));
+            var quotaLeft = new StrongBox<long>(RemoteQuotaBytes(set.Settings?.HddSpace ?? 0) - saved.Sum(fr => fr.Filesize));
             var active = localFragments.Where(IsNotPendingDelete).ToList();
             var rsInfo = await Task.Run(() => QueryAllRsInfo(active), ct);
 
@@ -100,22 +100,22 @@ public sealed partial class StorageService : IDisposable
             foreach (var key in _rsInfoCache.Keys.Where(k => !cachePaths.Contains(k)))
                 _rsInfoCache.TryRemove(key, out _);
 
-            var (assign, degraded, rsPlacement, rsTarget) =
-                PlanPlacement(withRs, median, others, active, rsInfo, saved);
-            if (rsPlacement.Count > 0)
-                _log($"ПРЕДУПРЕЖДЕНИЕ: невозможно разместить файлов-фрагментов: {rsPlacement.Count} " +
+            var (plans, degraded, unplaced, distributed) =
+                PlanPlacement(withRs, median, above, active, rsInfo, saved);
+            if (unplaced.Count > 0)
+                _log($"ПРЕДУПРЕЖДЕНИЕ: невозможно разместить файлов-фрагментов: {unplaced.Count} " +
                      $"(нет узлов с R1 > 0 и " +
                      $"свободным местом) — сохранены в cache для повторной попытки через 60 с: " +
-                     string.Join(", ", rsPlacement.Take(5).Select(r => r.Name)) + (rsPlacement.Count > 5 ? ", …" : ""));
-            if (assign.Count == 0)
+                     string.Join(", ", unplaced.Take(5).Select(r => r.Name)) + (unplaced.Count > 5 ? ", …" : ""));
+            if (plans.Count == 0)
             {
-                _log($"Размещение: медиана R1 = {median:0.#}, узлов выше медианы: {others.Count}; передавать нечего");
+                _log($"Размещение: медиана R1 = {median:0.#}, узлов выше медианы: {above.Count}; передавать нечего");
                 return;
             }
 
-            _log($"Размещение: медиана R1 = {median:0.#}, узлов для передачи: {assign.Count}, RS-фрагментов к распределению: {rsTarget}, свободная квота: {Math.Max(quotaLeft.Value, 0) / 1048576.0:0.#} МБ");
+            _log($"Размещение: медиана R1 = {median:0.#}, узлов для передачи: {plans.Count}, RS-фрагментов к распределению: {distributed}, свободная квота: {Math.Max(quotaLeft.Value, 0) / 1048576.0:0.#} МБ");
             // At most four sends run at once, and each returns the number of fragments it sent.
-            int[] results = await RunParallelAsync(assign.Values, 4, e => PlaceOnNodeAsync(e.Item1, e.Item2, quotaLeft, degraded));
+            int[] results = await RunParallelAsync(plans.Values, PlacementParallelism, e => PlaceOnNodeAsync(e.Node, e.Fragments, quotaLeft, degraded));
             _log($"Размещение завершено: передано файлов-фрагментов {results.Sum()}");
         }
         catch (OperationCanceledException)

@@ -100,7 +100,7 @@ public sealed partial class StorageService : IDisposable
     /// Совпадение — (true, true, версия). Если какая-то версия не разобрана или файл изменён менее
     /// <see cref="ChangedSourceSettle"/> назад — (false, false, null); иначе — (true, false, null).
     /// </summary>
-    private (bool Исходник, bool Old, string? Версия) MatchSourceVersion(FileInfo src,
+    private (bool Decided, bool Unchanged, string? Version) MatchSourceVersion(FileInfo src,
         List<LocalFragment> own)
     {
         if (own.Count == 0)
@@ -260,7 +260,7 @@ public sealed partial class StorageService : IDisposable
         }
         ReleaseIncoming(c);
         // The accepted range 1..16 MB gives 1,048,576 to 16,777,216 bytes.
-        long bytes = mb.Value * 1024 * 1024;
+        long bytes = mb.Value * Mebibyte;
         var owner = IncomingOwner(c);
         var had = await Db.GetIncomingBytesOfAsync(owner);
         if (had == null)
@@ -270,7 +270,7 @@ public sealed partial class StorageService : IDisposable
         }
         // hdd_space is in MB and the per-owner limit is half of it. For example, hdd_space 1000
         // gives 524,288,000 bytes.
-        long limit = (long)s.HddSpace * 1024 * 1024 / 2;
+        long limit = s.HddSpace * Mebibyte / IncomingShareDivisor;
         // The bytes are added to the owner's pending total before the check, so concurrent
         // requests from the same owner see each other's bytes. Every rejection below must give
         // them back.
@@ -279,14 +279,14 @@ public sealed partial class StorageService : IDisposable
         {
             ReleaseOwner(owner, bytes);
             _log($"Узел {c.Peer}: файл-фрагмент {mb} МБ не принят — от этого узла уже {had.Value / (1024.0 * 1024):0.#} МБ, " +
-                 $"лимит {limit / (1024 * 1024)} МБ (50 % hdd_space) — {"209 sorry_no_more_space"}");
+                 $"лимит {limit / Mebibyte} МБ (50 % hdd_space) — 209 sorry_no_more_space");
             await c.WriteLineAsync("209 sorry_no_more_space", ct);
             return;
         }
         if (!await TryReserveIncomingAsync(bytes, ct))
         {
             ReleaseOwner(owner, bytes);
-            _log($"Узел {c.Peer}: для файла-фрагмента {mb} МБ недостаточно резерва — {"209 sorry_no_more_space"}");
+            _log($"Узел {c.Peer}: для файла-фрагмента {mb} МБ недостаточно резерва — 209 sorry_no_more_space");
             await c.WriteLineAsync("209 sorry_no_more_space", ct);
             return;
         }
@@ -321,8 +321,8 @@ public sealed partial class StorageService : IDisposable
         var owner = IncomingOwner(c);
         try
         {
-            string? final = header != null && ParseFragmentName(header.Value.Item1) != null
-                ? IncomingPath(header.Value.Item1) : null;
+            string? final = header != null && ParseFragmentName(header.Value.name) != null
+                ? IncomingPath(header.Value.name) : null;
             if (final == null)
             {
                 await c.WriteLineAsync("500;bad_format", ct);

@@ -65,17 +65,17 @@ public sealed partial class StorageService : IDisposable
     /// </summary>
     private static ProofChallenge MakeChallenge(Database.SavedFragment rec, string path, long size)
     {
-        var s = RandomNumberGenerator.GetInt32(8, 33);              // число случайных смещений — 8..32
-        var tail = RandomNumberGenerator.GetInt32(8, 33);           // длина участка S — 8..32 байта
-        // An empty file gives max 0 and all offsets 0. The hasher then skips them all and hashes
+        var count = RandomNumberGenerator.GetInt32(8, 33);          // число случайных смещений — 8..32
+        var sliceLength = RandomNumberGenerator.GetInt32(8, 33);    // длина участка S — 8..32 байта
+        // An empty file gives lastByte 0 and all offsets 0. The hasher then skips them all and hashes
         // empty input.
-        var max = Math.Max(size - 1, 0);
-        var random = new long[s + 2];                                // s случайных смещений, начало и конец файла
-        for (int i = 0; i < s; i++)
-            random[i] = size > 0 ? RandomNumberGenerator.GetInt32((int)Math.Min(size, int.MaxValue)) : 0;
-        random[s] = 0;                                               // начало файла
-        random[s + 1] = max;                                         // последний байт файла
-        return new ProofChallenge(rec, path, tail, random);
+        var lastByte = Math.Max(size - 1, 0);
+        var positions = new long[count + 2];                        // count случайных смещений, начало и конец файла
+        for (int i = 0; i < count; i++)
+            positions[i] = size > 0 ? RandomNumberGenerator.GetInt32((int)Math.Min(size, int.MaxValue)) : 0;
+        positions[count] = 0;                                       // начало файла
+        positions[count + 1] = lastByte;                            // последний байт файла
+        return new ProofChallenge(rec, path, sliceLength, positions);
     }
 
     /// <summary>SHA-512 участков файла-фрагмента по его S и смещениям — так же считает владелец фрагментов.</summary>
@@ -103,7 +103,7 @@ public sealed partial class StorageService : IDisposable
     private async Task HandleVerificationAsync(Connection c, string line, CancellationToken ct)
     {
         var parsed = ParseVerification(line);
-        var path = parsed is { } v ? IncomingPath(v.Item1) : null;
+        var path = parsed is { } v ? IncomingPath(v.name) : null;
         if (path is null)
         {
             await c.WriteLineAsync("500;bad_format", ct);
@@ -114,20 +114,19 @@ public sealed partial class StorageService : IDisposable
         // A missing fragment still gets a 301 reply, carrying a random hash, so the asker's
         // comparison fails instead of the protocol breaking.
         var hash = await Task.Run(() => exists
-            ? ProofHash(path, req.Item2, req.Item3)
+            ? ProofHash(path, req.s, req.positions)
             : Convert.ToHexString(SHA512.HashData(RandomNumberGenerator.GetBytes(64))).ToLowerInvariant(), ct);
         await c.WriteLineAsync(VerificationResult(hash), ct);
         // The timestamp is updated only after the reply is written and only for a fragment that
         // exists.
         if (exists)
-            await Db.TouchActualFileAsync(req.Item1, DateTime.Now);
+            await Db.TouchActualFileAsync(req.name, DateTime.Now);
     }
 
     /// <summary>Запрос удаления файла-фрагмента: проверяет электронную подпись и удаляет фрагмент.</summary>
     private async Task HandleDeleteAsync(Connection c, string line, CancellationToken ct)
     {
-        var d = ParseDelete(line);
-        if (d is not { } req || IncomingPath(req.Item2) is null)
+        if (ParseDelete(line) is not { } req || IncomingPath(req.name) is null)
         {
             await c.WriteLineAsync("500;bad_format", ct);
             return;
@@ -315,11 +314,10 @@ public sealed partial class StorageService : IDisposable
                     done++;
                     continue;
                 }
-                var src = ParseDeleteApproved(resp);
                 // The approval must name this fragment and this user; any other reply ends the
                 // session with the remaining commands left unconfirmed.
-                if (src is not { } approved || !string.Equals(approved.Item2, fragName, StringComparison.OrdinalIgnoreCase)
-                    || !string.Equals(approved.Item1, UserId, StringComparison.OrdinalIgnoreCase))
+                if (ParseDeleteApproved(resp) is not { } approved || !string.Equals(approved.name, fragName, StringComparison.OrdinalIgnoreCase)
+                    || !string.Equals(approved.userId, UserId, StringComparison.OrdinalIgnoreCase))
                     throw new ProtocolException("Ожидался ответ 221/222, получено: " + Shorten(resp, 200));
                 await Db.DeleteSavedDataAsync(key, fragName);
                 _log.Invoke($"Узел {ip}: файл-фрагмент {fragName} удалён");

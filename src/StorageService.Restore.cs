@@ -18,7 +18,7 @@ public sealed partial class StorageService : IDisposable
     public static long NormalizeHddSpace(decimal mb) =>
         Math.Max((long)Math.Ceiling(mb / HddSpaceStepMb) * HddSpaceStepMb, HddSpaceStepMb);
     // квота в кэше удалённого компьютера для резерва данного размера
-    public static long RemoteQuotaBytes(long hddSpaceMb) => hddSpaceMb * 1024 * 1024 / RemoteQuotaRatio;
+    public static long RemoteQuotaBytes(long hddSpaceMb) => hddSpaceMb * Mebibyte / RemoteQuotaRatio;
     // максимум значения с учётом свободного места на диске, в мегабайтах
     public long MaxHddSpaceMb()
     {
@@ -30,7 +30,7 @@ public sealed partial class StorageService : IDisposable
             var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(ReserveFile))!);
             // доступен резерв и файлы данных, уже лежащие в incoming_data
             return Math.Max((drive.AvailableFreeSpace + FileLength(ReserveFile) + DirectorySize(IncomingDir))
-                / 1048576 / HddSpaceStepMb * HddSpaceStepMb, HddSpaceStepMb);
+                / Mebibyte / HddSpaceStepMb * HddSpaceStepMb, HddSpaceStepMb);
         }
         catch (Exception ex)
         {
@@ -51,7 +51,7 @@ public sealed partial class StorageService : IDisposable
         _log($"▶ Функция восстановления: в cache нет файлов-фрагментов из saved_data — {missing.Count}, скачивается {due.Count}");
         // для каждого имени — адреса хранителей (узел, IP, запасной IP, номер фрагмента)
         var holders = saved.Where(s => s.FragName.Length > 0).GroupBy(s => s.FragName, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Where(s => s.Ip.Length > 0).Select(s => (s.Node, s.Ip, s.Fallback, (int)s.FragNum)).Distinct().ToList(),
+            .ToDictionary(g => g.Key, g => g.Where(s => s.Ip.Length > 0).Select(s => (s.Node, s.Ip, s.Fallback, Number: (int)s.FragNum)).Distinct().ToList(),
                 StringComparer.OrdinalIgnoreCase);
         var left = new HashSet<string>(due, StringComparer.OrdinalIgnoreCase);
         // Round r tries each name's r-th holder. Names are grouped by that holder, so each node
@@ -61,13 +61,13 @@ public sealed partial class StorageService : IDisposable
         {
             var batches = left.Where(n => holders.TryGetValue(n, out var l) && l.Count > round)
                 .GroupBy(n => { var h = holders[n][round]; return (h.Node, h.Ip, h.Fallback); })
-                .Select(g => (g.Key.Node, g.Key.Ip, g.Key.Fallback, g.Select(n => (n, holders[n][round].Item4)).ToList())).ToList();
+                .Select(g => (g.Key.Node, g.Key.Ip, g.Key.Fallback, Items: g.Select(n => (n, holders[n][round].Number)).ToList())).ToList();
             // The loop ends once no remaining name has an (r+1)-th holder.
             if (batches.Count == 0)
                 break; // хранителей не осталось, повторять нечего
             // каждый узел держит одну сессию: обращаемся одновременно к 8 разным узлам
             foreach (var done in (await RunParallelAsync(batches, 8,
-                b => DownloadFromNodeAsync(b.Ip, HwidOf(b.Node), b.Item4, b.Fallback))).SelectMany(d => d))
+                b => DownloadFromNodeAsync(b.Ip, HwidOf(b.Node), b.Items, b.Fallback))).SelectMany(d => d))
                 left.Remove(done);
         }
         // незагруженное повторяется не раньше чем через DownloadRetryDelay
@@ -109,7 +109,7 @@ public sealed partial class StorageService : IDisposable
                 // The name must match the request and the size must be 228 bytes to 16 MiB before
                 // anything is written.
                 if (!string.Equals(headerName, name, StringComparison.OrdinalIgnoreCase)
-                    || size < 228 || size > 16 * 1024 * 1024)
+                    || size < MinFragmentFileSize || size > 16 * 1024 * 1024)
                     throw new Protocol.ProtocolException("Некорректный заголовок файла-фрагмента: " + Protocol.Shorten(line, 200));
                 var final = Path.Combine(CacheDir, name);
                 // A GUID suffix with CreateNew keeps concurrent downloads of the same name apart.
@@ -335,12 +335,12 @@ public sealed partial class StorageService : IDisposable
             // длина данных одного фрагмента группы; конец данных группы — дальше только паддинг
             long total = r.ProfileId != 0 ? r.BlockSize : g.DataLength;
             var limit = g.Offset + g.DataLength;
-            var bufs = Enumerable.Range(0, k).Select(_ => new byte[65536]).ToArray();
-            var rebuilt = new byte[65536];
-            for (long x = 0; x < total; x += 65536)
+            var bufs = Enumerable.Range(0, k).Select(_ => new byte[StripeSize]).ToArray();
+            var rebuilt = new byte[StripeSize];
+            for (long x = 0; x < total; x += StripeSize)
             {
                 ct.ThrowIfCancellationRequested();
-                var n = (int)Math.Min(65536L, total - x);
+                var n = (int)Math.Min(StripeSize, total - x);
                 for (int s = 0; s < k; s++)
                     if (ReadAt(files[s], bufs[s].AsSpan(0, n), shards[present[s]].MetaLength + x) != n)
                         throw new IOException("файл-фрагмент короче ожидаемого");
@@ -388,13 +388,13 @@ public sealed partial class StorageService : IDisposable
     {
         var request = Protocol.ParseDownload(line);
         // The name must parse as a fragment name before any path is built from it.
-        var path = request.HasValue && ParseFragmentName(request.Value.Item1).HasValue ? IncomingPath(request.Value.Item1) : null;
+        var path = request.HasValue && ParseFragmentName(request.Value.name).HasValue ? IncomingPath(request.Value.name) : null;
         if (path == null)
         {
             await c.WriteLineAsync("500;bad_format", ct);
             return;
         }
-        var name = request!.Value.Item1;
+        var name = request!.Value.name;
         FileStream fs;
         try
         {

@@ -310,7 +310,7 @@ public sealed partial class StorageService : IDisposable
             foreach (var fi in directory.EnumerateFiles(uid + "_*"))
             {
                 if (fi.Name.EndsWith(PartialExtension, StringComparison.OrdinalIgnoreCase) ||
-                    fi.Length < 228) continue;
+                    fi.Length < MinFragmentFileSize) continue;
                 FragmentMeta? meta;
                 // A file that cannot be read, for example because it is still locked, is skipped.
                 // Other exceptions end the whole reply.
