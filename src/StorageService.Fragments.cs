@@ -381,7 +381,7 @@ public sealed partial class StorageService : IDisposable
             {
                 // The size is reserved before sending and returned if the result is anything but
                 // success, so concurrent sessions sharing quotaLeft never overcommit.
-                if (Interlocked.Add(ref quotaLeft.Value, -f.Size) < 0)   // не перелилось за квоту hdd_space_remote / 10
+                if (Interlocked.Add(ref quotaLeft.Value, -f.Size) < 0)   // не перелилось за квоту hdd_space / RemoteQuotaRatio
                 {
                     Interlocked.Add(ref quotaLeft.Value, f.Size);
                     _log($"Размещение на {ip} остановлено: исчерпана квота hdd_space / {RemoteQuotaRatio}");

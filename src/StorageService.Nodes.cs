@@ -117,7 +117,7 @@ public sealed partial class StorageService : IDisposable
                 _log("Таблица topo пуста — рассчитывать нечего");
                 return;
             }
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             // Проверки разных узлов независимы — выполняются параллельно.
             int[] indices = await RunParallelAsync(nodes, 16,
                 async node =>
@@ -238,7 +238,7 @@ public sealed partial class StorageService : IDisposable
                 : "▶ Функция регулярной проверки доступности");
             var sw = Stopwatch.StartNew();
             DateTime started = DateTime.UtcNow;
-            ProbeResult[] results = await RunParallelAsync(nodes, 16, async n =>
+            ProbeResult[] results = await RunParallelAsync(nodes, RegularCheckParallelism, async n =>
             {
                 // The time is written before probing and whether or not the probe succeeds, so a
                 // failing node waits a full interval too. All nodes in one run share the same
@@ -510,7 +510,7 @@ public sealed partial class StorageService : IDisposable
         _log("▶ Функция выполнения эталонного задания");
         string ip = c.Peer;
         // R генерируется криптостойким источником случайных чисел.
-        string payload = RandomNumberGenerator.GetString(ChallengeAlphabet, MaxMetaField);
+        string payload = RandomNumberGenerator.GetString(ChallengeAlphabet, 1024);
         // Ожидаемый результат вычисляется параллельно отправке задания.
         Task<string> expectedTask = Task.Run(() => ComputeChallenge(payload));
         string cmd = c.SignRequest(CpuRequest(payload));
@@ -520,9 +520,8 @@ public sealed partial class StorageService : IDisposable
         string reply = await ReadResponseAsync(c, ct);
         double ms = sw.Elapsed.TotalMilliseconds;   // C
         // A reply other than 141 throws. RunSessionOnAsync logs it, and cpu stays null.
-        string payloadResult = ParseCpuResponse(reply) ?? throw new ProtocolException(
+        string actual = ParseCpuResponse(reply) ?? throw new ProtocolException(
             $"Ожидался ответ 141, получено: {Shorten(reply)}");
-        string actual = payloadResult;
         string expected = await expectedTask;
         if (actual != expected)
         {

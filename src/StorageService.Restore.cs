@@ -161,7 +161,7 @@ public sealed partial class StorageService : IDisposable
         if (count == 0)
             return Error("в cache нет ни одного файла-фрагмента этого файла");
         // используются только корректные файлы-фрагменты (SHA-512 и размер совпадают с метаданными)
-        var accepted = new List<(LocalFragment Id, FragmentMeta Meta)>();
+        var accepted = new List<(LocalFragment Fragment, FragmentMeta Meta)>();
         int skipped = 0;
         foreach (var f in frags)
         {
@@ -223,16 +223,16 @@ public sealed partial class StorageService : IDisposable
             return Error("метаданные файлов-фрагментов противоречивы (число групп или фрагментов)");
         // в каждой кодовой группе индекс = позиция с начала группы, значение = файл и длина метаданных
         var shards = layout.Select(_ => new Dictionary<int, (string Path, int MetaLength)>()).ToArray();
-        foreach (var (id, meta) in chosen)
+        foreach (var (fragment, meta) in chosen)
         {
             var g = layout[meta.Rs!.GroupIndex];
             // TryAdd keeps the first fragment for each position; a duplicate IndexInGroup is
             // rejected as inconsistent.
             if (meta.Rs.GroupK != g.K || meta.Rs.GroupN != g.N
-                || !shards[g.Index].TryAdd(meta.Rs.IndexInGroup, (id.Path, meta.MetaLength)))
+                || !shards[g.Index].TryAdd(meta.Rs.IndexInGroup, (fragment.Path, meta.MetaLength)))
             {
                 skipped++;
-                _log($"  файл-фрагмент {id.Name} отброшен: параметры группы не согласуются");
+                _log($"  файл-фрагмент {fragment.Name} отброшен: параметры группы не согласуются");
             }
         }
         var haveTotal = shards.Sum(s => s.Count);
@@ -324,8 +324,8 @@ public sealed partial class StorageService : IDisposable
         // The keys are sorted, so if all data positions 0..k-1 are present they are exactly the
         // first k, and no decode matrix is built.
         var present = shards.Keys.Order().Take(k).ToArray(); // первые k доступных позиций
-        var data = Enumerable.Range(0, k).Count(j => !shards.ContainsKey(j)); // отсутствующих информационных фрагментов
-        var inverse = data > 0 ? ReedSolomon.DecodeMatrix(present, k) : null;
+        var missingData = Enumerable.Range(0, k).Count(j => !shards.ContainsKey(j)); // отсутствующих информационных фрагментов
+        var inverse = missingData > 0 ? ReedSolomon.DecodeMatrix(present, k) : null;
         var files = new SafeFileHandle[k];
         try
         {
@@ -380,7 +380,7 @@ public sealed partial class StorageService : IDisposable
                 f?.Dispose();
         }
         // Reports k fragments used and the number of data blocks rebuilt from check fragments.
-        return (k, data);
+        return (k, missingData);
     }
 
     // отдача файла-фрагмента из incoming_data по запросу узла

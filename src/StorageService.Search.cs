@@ -306,8 +306,7 @@ public sealed partial class StorageService : IDisposable
             if (!Directory.Exists(IncomingDir)) return result;
             // Временные (недокачанные) файлы и слишком короткие файлы ответом поиска не объявляются;
             // остальные проверяются по метаданным.
-            var directory = new DirectoryInfo(IncomingDir);
-            foreach (var fi in directory.EnumerateFiles(uid + "_*"))
+            foreach (var fi in new DirectoryInfo(IncomingDir).EnumerateFiles(uid + "_*"))
             {
                 if (fi.Name.EndsWith(PartialExtension, StringComparison.OrdinalIgnoreCase) ||
                     fi.Length < MinFragmentFileSize) continue;

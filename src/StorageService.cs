@@ -316,7 +316,7 @@ public sealed partial class StorageService : IDisposable
     /// делает (идемпотентно).</summary>
     public static void RestrictToCurrentUser(FileSystemInfo item)
     {
-        SecurityIdentifier owner = System.Security.Principal.WindowsIdentity.GetCurrent().User
+        SecurityIdentifier owner = WindowsIdentity.GetCurrent().User
             ?? throw new InvalidOperationException("SID текущего пользователя не определён");
         bool isDir = item is DirectoryInfo;
         CommonObjectSecurity acl = isDir
