@@ -73,7 +73,7 @@ public sealed class Database
     public event Action<string>? TableChanged;
 
     /// <summary>Маршрут к узлу: адрес для соединения ("" — нет) и запасной адрес. LAN = 1 (прошлый сеанс шёл по серому адресу) — сначала IPint.</summary>
-    public static (string Ip, string? Ipint) Route(string? ipex, string? ipint, long lan)
+    public static (string Ip, string? Fallback) Route(string? ipex, string? ipint, long lan)
     {
         var (ip, alt) = lan == 1 && ipint != null || ipex == null ? (ipint, ipex) : (ipex, ipint);
         return (ip ?? "", alt == ip ? null : alt);
@@ -247,7 +247,7 @@ public sealed class Database
     public Task<bool> SetSavingSomethingAsync(string hwid, bool value) => SetNode("SavingSomething", hwid, value);
 
     /// <summary>Новый репутационный индекс узла.</summary>
-    public Task<bool> ShiftReputationAsync(string hwid, int index) => SetNode("Rs1", hwid, index);
+    public Task<bool> SetReputationAsync(string hwid, int index) => SetNode("Rs1", hwid, index);
 
     /// <summary>Удаляет неподтверждённые узлы, добавленные больше 30 суток назад; число удалённых или null.</summary>
     public Task<int?> DeleteUnconfirmedNodesAsync(DateTime today) =>

@@ -68,7 +68,7 @@ public partial class Form1 : Form {
     }
 
     // Экранирование для строки PowerShell в одинарных кавычках: одинарные кавычки удваиваются
-    private static string Q(string s) => s.Replace("'", "''");
+    private static string QuotePs(string s) => s.Replace("'", "''");
 
     // Общий SMB-ресурс ДСХД для каталога outcoming_data: при отсутствии ресурс создаётся,
     // затем подключается через net use к первой свободной букве от Z: до D:
@@ -96,10 +96,9 @@ public partial class Form1 : Form {
     // (ACL каталога не меняются)
     private static int RunStorageShareSetup() {
         try {
-            var owner = Environment.UserDomainName + "\\" + Environment.UserName;
-            var name = Q(StorageShareName);
-            var path = Q(Path.GetFullPath(AppContext.BaseDirectory + "outcoming_data"));
-            var own = Q(owner);
+            var owner = QuotePs(Environment.UserDomainName + "\\" + Environment.UserName);
+            var name = QuotePs(StorageShareName);
+            var path = QuotePs(Path.GetFullPath(AppContext.BaseDirectory + "outcoming_data"));
             // An existing share with this name is removed first, so a rerun replaces its path and
             // permissions. With 'Stop', any cmdlet error jumps to catch and exits with 1.
             var script =
@@ -107,9 +106,9 @@ public partial class Form1 : Form {
                 "try {\n" +
                 $"  if (Get-SmbShare -Name '{name}' -ErrorAction SilentlyContinue) " +
                 $"{{ Remove-SmbShare -Name '{name}' -Force }}\n" +
-                $"  New-SmbShare -Name '{name}' -Path '{path}' -FullAccess '{own}' " +
+                $"  New-SmbShare -Name '{name}' -Path '{path}' -FullAccess '{owner}' " +
                 "-Description 'ДСХД' | Out-Null\n" +
-                $"  Get-SmbShareAccess -Name '{name}' | Where-Object {{ $_.AccountName -ne '{own}' }} |\n" +
+                $"  Get-SmbShareAccess -Name '{name}' | Where-Object {{ $_.AccountName -ne '{owner}' }} |\n" +
                 $"    ForEach-Object {{ Revoke-SmbShareAccess -Name '{name}' -AccountName $_.AccountName -Force | Out-Null }}\n" +
                 "  exit 0\n" +
                 "} catch { exit 1 }\n";
@@ -155,10 +154,10 @@ public partial class Form1 : Form {
         psi.ArgumentList.Add("use");
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi);
-        var out_ = p is null ? "" : p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        var output = p is null ? "" : p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
         p?.WaitForExit();
         if (p is { ExitCode: 0 }) return true;
-        Log($"ОШИБКА (net {string.Join(' ', psi.ArgumentList)}): {out_.Trim()}");
+        Log($"ОШИБКА (net {string.Join(' ', psi.ArgumentList)}): {output.Trim()}");
         return false;
     }
 
@@ -249,7 +248,7 @@ public partial class Form1 : Form {
         if (kind is LogKind.Network) AddHomeEvent(line); // главная страница: события
         if (_logLines.Count > MaxLogLines) {
             // The list is cut back to 100 below the limit so trimming runs once per 100 lines. For
-            // example, with MaxLogLines at 5000, 5001 lines become 4900. The text box still holds
+            // example, with MaxLogLines at 1000, 1001 lines become 900. The text box still holds
             // the removed lines, so it is redrawn.
             _logLines.RemoveRange(0, _logLines.Count - MaxLogLines + 100);
             RenderLog();

@@ -922,7 +922,7 @@ namespace GARDAFEN
             this.dgvSaved_data.Location = new global::System.Drawing.Point(8, 34);
             this.dgvSaved_data.Name = "dgvSaved_data";
             this.dgvSaved_data.RowHeadersWidth = 24;
-            this.dgvSaved_data.Size = new global::System.Drawing.Size(746, MaxHomeEvents);
+            this.dgvSaved_data.Size = new global::System.Drawing.Size(746, 200);
             this.dgvSaved_data.TabIndex = 2;
             // 
             // label4
@@ -995,7 +995,7 @@ namespace GARDAFEN
             this.cboLogFilter.Items.AddRange(new object[] { "Все записи", "Ошибки", "Предупреждения", "Ход работы", "Сеть", "Файлы и хранение", "Узлы и репутация", "Прочее" });
             this.cboLogFilter.Location = new global::System.Drawing.Point(66, 6);
             this.cboLogFilter.Name = "cboLogFilter";
-            this.cboLogFilter.Size = new global::System.Drawing.Size(MaxHomeEvents, 23);
+            this.cboLogFilter.Size = new global::System.Drawing.Size(200, 23);
             this.cboLogFilter.TabIndex = 1;
             this.cboLogFilter.SelectedIndexChanged += new global::System.EventHandler(this.cboLogFilter_SelectedIndexChanged);
             // 

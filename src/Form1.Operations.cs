@@ -10,14 +10,13 @@ public partial class Form1 : Form
     {
         Log("▶ Функция выбора объёма дискового пространства");
         // 1024 MB is used when there are no settings or no stored size.
-        var configured = settings?.HddSpace ?? 1024L;
-        var requested = StorageService.NormalizeHddSpace(configured);
+        var requested = StorageService.NormalizeHddSpace(settings?.HddSpace ?? StorageService.DefaultHddSpaceMb);
         var availableMb = await Task.Run(_service.MaxHddSpaceMb);
         // _nudSilent stops nudStorageMb_ValueChanged from saving while the range and value are set
         // here. Maximum is set before Value, so Value always lands inside the range.
         _nudSilent = true;
-        nudStorageMb.Minimum = 128;
-        nudStorageMb.Increment = 128;
+        nudStorageMb.Minimum = StorageService.HddSpaceStepMb;
+        nudStorageMb.Increment = StorageService.HddSpaceStepMb;
         nudStorageMb.DecimalPlaces = 0;
         // The maximum is raised to the saved value, so a stored size above the space now available
         // still fits. NumericUpDown would otherwise clamp Value down to the maximum.
@@ -28,7 +27,7 @@ public partial class Form1 : Form
         // saved.
         if (settings != null && requested != settings.HddSpace
             && await _service.Db.UpdateHddSpaceAsync(requested))
-            Log($"hdd_space {settings.HddSpace} МБ не кратен {128L} МБ — сохранено {requested} МБ");
+            Log($"hdd_space {settings.HddSpace} МБ не кратен {StorageService.HddSpaceStepMb} МБ — сохранено {requested} МБ");
         Log($"Объём хранения для других узлов: {requested} МБ (максимум {nudStorageMb.Maximum} МБ), " +
             $"квота на других узлах: {StorageService.RemoteQuotaBytes(requested) / 1048576.0:0.#} МБ");
         await UpdateQuotaLabelAsync();
@@ -152,10 +151,10 @@ public partial class Form1 : Form
             // Pooled SQLite connections keep the database file open, and File.Delete would fail
             // while they do, so the pools are cleared first.
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();   // отпустить файл базы
-            var db = _service.Db.FilePath;
+            var dbPath = _service.Db.FilePath;
             // The -wal and -shm side files go too, so a new database created under the same name
             // starts from nothing.
-            foreach (var file in new[] { db, db + "-wal", db + "-shm" })
+            foreach (var file in new[] { dbPath, dbPath + "-wal", dbPath + "-shm" })
                 if (File.Exists(file)) File.Delete(file);
             // The new process starts while this one is still closing. If anything fails, the
             // message is shown and the caller still sets _canClose and closes.
@@ -469,14 +468,14 @@ public partial class Form1 : Form
 
     private async void btnPing_Click(object? sender, EventArgs e)
     {
-        if (TargetNode() is var (ip, hwid, physip))
-            await RunButtonAsync(btnPing, () => _service.PingAsync(ip, hwid, physip));
+        if (TargetNode() is var (ip, hwid, fallbackIp))
+            await RunButtonAsync(btnPing, () => _service.PingAsync(ip, hwid, fallbackIp));
     }
 
     private async void btnEtalon_Click(object? sender, EventArgs e)
     {
-        if (TargetNode() is var (ip, hwid, physip))
-            await RunButtonAsync(btnEtalon, () => _service.EtalonAsync(ip, hwid, physip));
+        if (TargetNode() is var (ip, hwid, fallbackIp))
+            await RunButtonAsync(btnEtalon, () => _service.EtalonAsync(ip, hwid, fallbackIp));
     }
 
     private async void btnRepIndex_Click(object? sender, EventArgs e)
@@ -514,7 +513,7 @@ public partial class Form1 : Form
         if (!_ready || _nudSilent) return;
         var mb = StorageService.NormalizeHddSpace(nudStorageMb.Value);
         if (mb > nudStorageMb.Maximum)
-            mb = (long)nudStorageMb.Maximum / 128L * 128L;
+            mb = (long)nudStorageMb.Maximum / StorageService.HddSpaceStepMb * StorageService.HddSpaceStepMb;
         if (mb != nudStorageMb.Value)
         {
             _nudSilent = true;
@@ -534,10 +533,10 @@ public partial class Form1 : Form
     }
 
     /// <summary>
-    /// Узел для ручных запросов: выбранный в таблице topo (ip, hwid, маршрут через IPint);
+    /// Узел для ручных запросов: выбранный в таблице topo (ip, hwid, запасной адрес);
     /// без выбора — IPv4-адрес из поля ввода.
     /// </summary>
-    private (string Ip, string? Hwid, string? Ipint)? TargetNode()
+    private (string Ip, string? Hwid, string? FallbackIp)? TargetNode()
     {
         var row = dgvTopo.SelectedRows.Count > 0 ? dgvTopo.SelectedRows[0] : null;
         var topoIp = row?.Cells["IPex"].Value as string;
@@ -547,12 +546,12 @@ public partial class Form1 : Form
         var lan = row?.Cells["LAN"].Value is long value ? value : 0L;
         var routed = Database.Route(topoIp, topoIpint, lan);
         var ip = routed.Ip.Length > 0 ? routed.Ip : null;
-        var viaIpint = routed.Ipint;
+        var fallbackIp = routed.Fallback;
         if (string.IsNullOrWhiteSpace(ip))
         {
             ip = txtBoxNewIP.Text.Trim();
             // A typed address is never combined with the route or HWID of the selected row.
-            viaIpint = null;
+            fallbackIp = null;
             topoHwid = null;
         }
         if (!Protocol.IsValidIPv4(ip))
@@ -561,7 +560,7 @@ public partial class Form1 : Form
             return null;
         }
         // An HWID that fails validation is sent as null.
-        return (ip!, Protocol.IsValidHwid(topoHwid) ? topoHwid : null, viaIpint);
+        return (ip!, Protocol.IsValidHwid(topoHwid) ? topoHwid : null, fallbackIp);
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ public partial class Form1 : Form
         cboRSCode.Items.AddRange(StorageService.RsProfiles.Cast<object>().ToArray());
         // Profile 1 is selected before the change handler is attached, so this default is never
         // written to the database.
-        cboRSCode.SelectedItem = StorageService.FindRsProfile(1);
+        cboRSCode.SelectedItem = StorageService.FindRsProfile(StorageService.DefaultRsProfileId);
         cboRSCode.SelectedIndexChanged += cboRSCode_SelectedIndexChanged;
 
         _grids = new()
@@ -246,7 +246,7 @@ public partial class Form1 : Form
         bool needLogin = settings == null || !await _service.TryAutoLoginAsync();
         if (needLogin)
         {
-            using LoginForm login = new(_service, settings == null, 1024L);
+            using LoginForm login = new(_service, settings == null, StorageService.DefaultHddSpaceMb);
             if (login.ShowDialog(this) != DialogResult.OK)
             {
                 // A cancelled dialog during an update restart is not a user cancel and is not

@@ -44,7 +44,7 @@ public partial class Form1
         // Online state is detected only by the word «слушает» in the status text. Any other
         // wording shows the node as offline.
         var online = status.Contains("слушает");
-        lblHomeServer.Text = online ? $"● Ваш узел в сети (порт {45001})" : "● Ваш узел не в сети";
+        lblHomeServer.Text = online ? "● Ваш узел в сети (порт 45001)" : "● Ваш узел не в сети";
         lblHomeServer.ForeColor = online ? Color.ForestGreen : Color.Firebrick;
         toolTip1.SetToolTip(lblHomeServer, status);
     }
@@ -74,17 +74,16 @@ public partial class Form1
     /// <summary>Синхронизирует ползунок (шаг 128 МБ) с полем объёма в настройках.</summary>
     private void SyncHomeSpace()
     {
-        const int stepMb = 128;
         // Setting the slider from code must not write back into the storage field. Without this
         // flag, a field value of 300 MB would become slider step 2 and be committed back as 256
         // MB.
         _trkSilent = true;
         // Keeps at least one step. A field maximum of 10240 MB gives 80 steps; anything below 128
         // MB still gives 1.
-        trkHomeSpace.Maximum = (int)Math.Max(1, nudStorageMb.Maximum / stepMb);
+        trkHomeSpace.Maximum = (int)Math.Max(1, nudStorageMb.Maximum / StorageService.HddSpaceStepMb);
         // The quotient is a decimal cast to int, so it truncates: 300 MB maps to step 2. Clamp
         // keeps it within the slider's range.
-        trkHomeSpace.Value = (int)Math.Clamp(nudStorageMb.Value / stepMb, trkHomeSpace.Minimum, trkHomeSpace.Maximum);
+        trkHomeSpace.Value = (int)Math.Clamp(nudStorageMb.Value / StorageService.HddSpaceStepMb, trkHomeSpace.Minimum, trkHomeSpace.Maximum);
         _trkSilent = false;
         // Shows the field's exact value, not the rounded step.
         lblHomeSpace.Text = SpaceCaption(nudStorageMb.Value);
@@ -92,7 +91,7 @@ public partial class Form1
 
     private void trkHomeSpace_ValueChanged(object sender, EventArgs e)
     {
-        lblHomeSpace.Text = SpaceCaption(trkHomeSpace.Value * 128m);
+        lblHomeSpace.Text = SpaceCaption(trkHomeSpace.Value * StorageService.HddSpaceStepMb);
         // Commits only on user changes that are not a mouse drag, such as keys or the wheel. While
         // the thumb is held, Capture is true and only the caption follows; the drag is committed
         // when capture is released.
@@ -108,7 +107,7 @@ public partial class Form1
     /// <summary>Переносит выбранный объём в NumericUpDown.</summary>
     private void CommitHomeSpace()
     {
-        var mb = trkHomeSpace.Value * 128m;
+        var mb = trkHomeSpace.Value * StorageService.HddSpaceStepMb;
         // Skips programmatic syncs and a disabled field. It also skips an unchanged value, so the
         // field's ValueChanged, which resyncs the slider, does not fire for nothing.
         if (!_trkSilent && nudStorageMb.Enabled && mb != nudStorageMb.Value)
@@ -141,7 +140,7 @@ public partial class Form1
     private void ApplyHome(List<Database.HomeFile> files, int nodeCount, long used)
     {
         // An unknown profile id falls back to profile 1.
-        var profile = StorageService.FindRsProfile(_service.RsProfileId) ?? StorageService.FindRsProfile(1)!;
+        var profile = StorageService.FindRsProfile(_service.RsProfileId) ?? StorageService.FindRsProfile(StorageService.DefaultRsProfileId)!;
         // Placement is treated as running if at least one such task is active.
         var placing = TaskFor("Размещение фрагментов", null).Active > 0; // пока размещение идёт, «не полностью» означает лишь то, что процесс не закончен
 
@@ -489,7 +488,7 @@ public partial class Form1
     private void ShowAbout() => MessageBox.Show(this,
         "ДСХД v1.5.7\n\n" +
         "Децентрализованная система хранения данных: узел хранит зашифрованные (AES-256) фрагменты файлов других участников и размещает свои фрагменты у них.\n\n" +
-        $"Пользователь: {_service.Login}\nПорт ABC_protocol: TCP {45001}",
+        $"Пользователь: {_service.Login}\nПорт ABC_protocol: TCP 45001",
         "О программе", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
     // --- Удаление из контекстного меню Проводника -------------------------------

@@ -70,7 +70,7 @@ public sealed class ProxyService
         var settings = await _service.Db.GetProxySettingsAsync();
         _host = Protocol.NormalizeProxyHost(settings.Host) ?? DefaultHost;
         // A null or out-of-range stored mode falls back to Auto.
-        _mode = settings.Mode is >= 0 and <= 2 ? settings.Mode.Value : (int)Mode.Auto;
+        _mode = settings.Mode is >= (int)Mode.Off and <= (int)Mode.Auto ? settings.Mode.Value : (int)Mode.Auto;
         _log($"Прокси: {_host}, режим — {ModeText(CurrentMode)}");
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
@@ -283,10 +283,10 @@ public sealed class ProxyService
         // A UPnP mapping counts as reachable unless its known external address is grey. An unknown
         // address counts as reachable.
         bool upnpReachable = UpnpMapped && (upnpIp == null || !Protocol.IsGreyIPv4(upnpIp));
-        bool noProxy = !whiteNetworks && !upnpReachable;
+        bool needProxy = !whiteNetworks && !upnpReachable;
         _log($"Прокси: порт не проверен прокси; белый IP на интерфейсах — {(whiteNetworks ? "есть" : "нет")}, " +
-             $"UPnP — {(upnpReachable ? "порт открыт" : "порт не открыт")} → {(noProxy ? "работа через прокси" : "прокси не нужен")}");
-        return noProxy;
+             $"UPnP — {(upnpReachable ? "порт открыт" : "порт не открыт")} → {(needProxy ? "работа через прокси" : "прокси не нужен")}");
+        return needProxy;
     }
 
     // null с RetryLater — прокси ограничил частоту проверок (005), проверку стоит повторить
@@ -451,7 +451,7 @@ public sealed class ProxyService
             // Protocol.Timeout, so any traffic from the proxy keeps the connection alive while a
             // pong is awaited.
             if (pingSent != null && now - (pingSent > lastLine ? pingSent!.Value : lastLine) > Protocol.Timeout)
-                throw new TimeoutException($"нет «{"131 pong"}» за {Protocol.Timeout.TotalSeconds:0} с");
+                throw new TimeoutException($"нет «131 pong» за {Protocol.Timeout.TotalSeconds:0} с");
             if (pingSent == null && now >= nextPing)
             {
                 await c.WriteLineAsync("130 ping", ct, false);

@@ -146,7 +146,7 @@ public sealed partial class StorageService : IDisposable
         _log($"Узел {Label(node)}: U = {node.MonthlyUptime}, L = {FormatMs(probe.Latency)}, C = {FormatMs(probe.Cpu)}, " +
              $"SB = {(probe.Latency is not null ? 1 : 0)} → R = {index}");
         // The HWID reported by the peer in the session wins over the stored key.
-        await Db.ShiftReputationAsync((probe.Hwid ?? node.Key), index);
+        await Db.SetReputationAsync((probe.Hwid ?? node.Key), index);
         return index;
     }
 

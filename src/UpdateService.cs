@@ -146,14 +146,14 @@ public sealed class UpdateService
         }
         else
         {
-            static string Q(string s) => "'" + s.Replace("'", "'\\''") + "'";
+            static string QuoteSh(string s) => "'" + s.Replace("'", "'\\''") + "'";
             string script = Path.Combine(dir, "update.sh");
             // Under Mono the process is the runtime itself (mono-sgen), which must start the new exe.
             string runtime = Process.GetCurrentProcess().MainModule!.FileName;
             File.WriteAllText(script, $"while kill -0 {pid} 2>/dev/null; do sleep 1; done\n" +
-                $"cp -Rf {Q(files)}/. {Q(app)}/ && rm -rf {Q(dir)}\ncd {Q(app)} && exec {Q(runtime)} {Q(exe)}\n",
+                $"cp -Rf {QuoteSh(files)}/. {QuoteSh(app)}/ && rm -rf {QuoteSh(dir)}\ncd {QuoteSh(app)} && exec {QuoteSh(runtime)} {QuoteSh(exe)}\n",
                 new UTF8Encoding(false));
-            psi = new ProcessStartInfo("/bin/sh", Q(script));
+            psi = new ProcessStartInfo("/bin/sh", QuoteSh(script));
         }
         psi.UseShellExecute = false;
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("скрипт обновления не запущен");

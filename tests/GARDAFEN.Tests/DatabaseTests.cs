@@ -102,7 +102,7 @@ public class DatabaseTests
         // Node 1 scored 0 with no uptime; node 2 was never scored and stays.
         await db.UpsertPeerAsync("203.0.113.1", Hwid(1), "k");
         await db.UpsertPeerAsync("203.0.113.2", Hwid(2), "k");
-        await db.ShiftReputationAsync(Hwid(1), 0);
+        await db.SetReputationAsync(Hwid(1), 0);
         await db.AddUptimeAsync(Hwid(1), DateTime.Today, false);
         Assert.True(await db.AddSavedDataAsync(Hwid(1), "f.1", 1, 100, "f"));
         Assert.True(await db.AddSavedDataAsync(Hwid(2), "f.1", 1, 100, "f"));
