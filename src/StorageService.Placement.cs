@@ -35,8 +35,8 @@ public sealed partial class StorageService : IDisposable
                 await PrepareFileAsync(f, ct);
 
             var currentVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // Known files with cache fragments are checked for changes against them. Each current
-            // version is collected for old-version removal.
+            // Known files with cache fragments are checked for changes against them. Each current version
+            // is collected for old-version removal.
             foreach (var f in sourceFiles.Where(f => knownSources.Contains(f.Name) && preparedSources.Contains(f.Name)))
             {
                 var own = localFragments.Where(fr =>
